@@ -34,7 +34,7 @@ namespace Sylavex.CommonService
              * Alternatively, you can split your mapping configurations
              * into multiple profile classes for a better organization. */
             #region 模型
-            CreateMap<Model, ModelDto>();
+            CreateMap<Model, ModelDto>().ReverseMap();
             // Create and update share one input type, so every field it carries overwrites the
             // entity on update too.
             CreateMap<CreateUpdateModelDto, Model>();

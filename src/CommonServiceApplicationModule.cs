@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Sylavex.CommonService.Keycloaks;
 using Sylavex.CommonService.UserAndOrgs;
 using Volo.Abp.Application;
 using Volo.Abp.AutoMapper;
@@ -28,6 +29,7 @@ public class CommonServiceApplicationModule : AbpModule
         // Registers AutoMapper as the object mapper in this module's context, matching
         // ObjectMapperContext in the base service.
         context.Services.AddAutoMapperObjectMapper<CommonServiceApplicationModule>();
+        Configure<KeycloakClientOptions>(context.Services.GetConfiguration().GetSection("Keycloak"));
         Configure<AbpAutoMapperOptions>(options =>
         {
             // validate: false skips checking that every destination member is mapped, so partially

@@ -214,6 +214,7 @@ public class FileStoringAppService :
             // 1、文件 BlobAsync 分命名规则；当前存在 BlobContainer
             var ms = new MemoryStream();
             file.CopyTo(ms);
+            ms.Position = 0;
 
             CreateUpdateFileStoringDto input = new()
             {

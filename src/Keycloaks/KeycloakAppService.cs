@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Sylavex.CommonService.Permissions;
 using Sylavex.CommonService.Roles;
 using Sylavex.CommonService.Users;
 using Volo.Abp.Application.Dtos;

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Sylavex.ClassLibrary;
-using Sylavex.CommonService.Department.Dtos;
 using Sylavex.CommonService.Menus.Dtos;
 using Sylavex.CommonService.RoleMenus.Dtos;
 using Sylavex.CommonService.Roles;

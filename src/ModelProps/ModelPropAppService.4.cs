@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Sylavex.CommonService.ModelProps.Dtos;
 using Sylavex.CommonService;
-using System.AbpExtensions;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.IO;
@@ -15,7 +14,6 @@ using System.Collections.Generic;
 using Volo.Abp.Caching;
 using Microsoft.Extensions.Caching.Distributed;
 using Volo.Abp.Domain.Repositories;
-using Volo.Abp.Guids;
 using Microsoft.AspNetCore.Http;
 using SixLabors.ImageSharp;
 using Sylavex.CommonService.Models;

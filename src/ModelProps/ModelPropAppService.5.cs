@@ -107,7 +107,7 @@ namespace Sylavex.CommonService.ModelProps
 
                             var p = fs1.FirstOrDefault(x => x.Name == bpropConst);
 
-                            p.SetValue(item, p.GetValue(existItem));
+                            p.SetValue(item, fs[i].GetValue(existItem));
                         }
 
                     }

@@ -1,7 +1,6 @@
 using AutoMapper.Internal.Mappers;
 using Microsoft.AspNetCore.Authorization;
 using Sylavex.CommonService.ModelProps.Dtos;
-using Sylavex.CommonService.Permissions;
 using System.Text.Json;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Authorization;
-using Sylavex.CommonService.AngularTypeScript;
 using Sylavex.CommonService.ModelProps.Dtos;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,5 @@
 using Sylavex.CommonService.Models;
 using Sylavex.CommonService.Models.Dtos;
-using Sylavex.CommonService.TableSchema;
-using Sylavex.CommonService.TableSchema.Dtos;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -11,7 +9,6 @@ using System.Threading.Tasks;
 using System.Reflection;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
-using Volo.Abp.Auditing;
 using Microsoft.AspNetCore.Authorization;
 using SylavexClassLibrary = Sylavex.ClassLibrary.SylavexClassLibrary;
 

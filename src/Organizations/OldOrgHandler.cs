@@ -10,9 +10,11 @@ using Volo.Abp.Uow;
 namespace Sylavex.CommonService.Organizations
 {
     /// <summary>
-    /// Handles every UserAndOrgEto delivered on the distributed bus; only messages whose
-    /// FlagOrganizationGen is false lead to an organization being created.
+    /// Handles UserAndOrgEto like Sylavex.CommonService.OldOrgHandler, which the bus calls instead:
+    /// this one is not registered. Only messages whose FlagOrganizationGen is false lead to an
+    /// organization being created.
     /// </summary>
+    [DisableConventionalRegistration]
     public class OldOrgHandler : IDistributedEventHandler<UserAndOrgEto>, ITransientDependency
     {
         private readonly IObjectMapper _objectMapper;

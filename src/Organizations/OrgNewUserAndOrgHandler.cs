@@ -1,6 +1,5 @@
 using Sylavex.CommonService.Organizations.Dtos;
 using Sylavex.CommonService.UserAndOrgs;
-using Sylavex.CommonService.Users.Dto;
 using System;
 using System.Threading.Tasks;
 using Volo.Abp.DependencyInjection;

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Sylavex.CommonService.UserAndOrgs;
 using Sylavex.CommonService.Users.Dtos;
-using Sylavex.WaterSupervision.Notice;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Entities.Events.Distributed;
 using Volo.Abp.EventBus;

@@ -1,0 +1,5 @@
+using Volo.Abp.Modularity;
+
+namespace Sylavex.CommonService;
+
+public class CommonServiceApplicationContractsModule : AbpModule { }

@@ -1,0 +1,4 @@
+namespace Sylavex.CommonService.Localization;
+
+/// <summary>Names the service's localization resource.</summary>
+public class CommonServiceResource { }
