@@ -1,4 +1,6 @@
 using System.Security.Claims;
+using System.Text;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -83,6 +85,21 @@ public abstract class CommonServiceTestBase : IAsyncLifetime
     {
         using var scope = App.ServiceProvider.CreateScope();
         return await scope.ServiceProvider.GetRequiredService<UnitOfWorkManager>().RunAsync(() => action(scope.ServiceProvider));
+    }
+
+    /// <summary>Stores a user with no roles, named {userName}, e-mail {userName}@mail.example.</summary>
+    protected Task<Guid> AddUserAsync(string userName) => WithUnitOfWorkAsync(async sp =>
+    {
+        var user = new IdentityUser { UserName = userName, Email = userName + "@mail.example" };
+        await sp.GetRequiredService<IdentityUserManager>().CreateAsync(user);
+        return user.Id;
+    });
+
+    /// <summary>An uploaded import file: tab-separated lines, the first naming the columns.</summary>
+    protected static IFormFile ImportFile(params string[] lines)
+    {
+        var bytes = Encoding.UTF8.GetBytes(string.Join("\n", lines));
+        return new FormFile(new MemoryStream(bytes), 0, bytes.Length, "input", "import.txt");
     }
 
     /// <summary>Signs in the stored user with that name, with its roles, as a token would carry them.</summary>

@@ -18,8 +18,8 @@ namespace Sylavex.CommonService.ModelProps
 
         public async Task<PagedResultDto<ModelPropTableDto>> GetListTableAsync(GetInputDto input)
         {
-            var p = await base.GetListAsync(input);
-            // The cast to List assumes base.GetListAsync fills Items with a List; any other
+            var p = await GetListAsync(input);
+            // The cast to List assumes GetListAsync fills Items with a List; any other
             // IReadOnlyList implementation makes this cast throw at runtime.
             var s = ObjectMapper.Map<List<ModelPropDto>, List<ModelPropTableDto>>((List<ModelPropDto>)p.Items);
             return new PagedResultDto<ModelPropTableDto>(p.TotalCount, s);
@@ -45,7 +45,7 @@ namespace Sylavex.CommonService.ModelProps
                 MaxResultCount = 10000
             };
 
-            var p = await base.GetListAsync(input);
+            var p = await GetListAsync(input);
             var s = ObjectMapper.Map<List<ModelPropDto>, List<ModelPropTableJavaDto>>((List<ModelPropDto>)p.Items);
 
             return new PagedResultDto<ModelPropTableJavaDto>(p.TotalCount, s);
