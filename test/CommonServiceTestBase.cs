@@ -6,6 +6,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Sylavex.CommonService.EntityFrameworkCore;
+using Sylavex.CommonService.Users;
 using Volo.Abp;
 using Volo.Abp.BlobStoring;
 using Volo.Abp.Identity;
@@ -94,6 +95,10 @@ public abstract class CommonServiceTestBase : IAsyncLifetime
         await sp.GetRequiredService<IdentityUserManager>().CreateAsync(user);
         return user.Id;
     });
+
+    /// <summary>Links the user to the organisation.</summary>
+    protected Task LinkAsync(Guid userId, Guid organizationId) => WithUnitOfWorkAsync(sp =>
+        sp.GetRequiredService<IUserOrganizationRepository>().InsertAsync(new UserOrganization(null, userId, organizationId)));
 
     /// <summary>An uploaded import file: tab-separated lines, the first naming the columns.</summary>
     protected static IFormFile ImportFile(params string[] lines)
