@@ -45,7 +45,7 @@ public abstract class CommonServiceTestBase : IAsyncLifetime
 
     protected virtual Dictionary<string, string?> Settings => new();
 
-    public async Task InitializeAsync()
+    public virtual async Task InitializeAsync()
     {
         var connectionString = $"Data Source=test{Guid.NewGuid():N};Mode=Memory;Cache=Shared";
         _keepAlive = new SqliteConnection(connectionString);
@@ -64,7 +64,7 @@ public abstract class CommonServiceTestBase : IAsyncLifetime
         await SignInAsync("admin");
     }
 
-    public async Task DisposeAsync()
+    public virtual async Task DisposeAsync()
     {
         _scopes.ForEach(s => s.Dispose());
         await App.ShutdownAsync();
