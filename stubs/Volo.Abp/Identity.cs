@@ -44,7 +44,7 @@ namespace Volo.Abp.Identity
     }
 
     [Authorize]
-    public class IdentityRoleAppService(IdentityRoleManager roleManager, IIdentityRoleRepository roleRepository) : ApplicationService
+    public abstract class IdentityRoleAppService(IdentityRoleManager roleManager, IIdentityRoleRepository roleRepository) : ApplicationService
     {
         protected IdentityRoleManager RoleManager { get; } = roleManager;
         protected IIdentityRoleRepository RoleRepository { get; } = roleRepository;
