@@ -2,12 +2,16 @@ using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Sylavex.CommonService.EntityFrameworkCore;
 using Volo.Abp.AspNetCore.Mvc;
 using Volo.Abp.BlobStoring;
+using Volo.Abp.EventBus.RabbitMq;
 using Volo.Abp.Modularity;
 
 namespace Sylavex.CommonService;
 
-/// <summary>The service with its data layer, its HTTP API and sign-in by the sign-in server's tokens.</summary>
-[DependsOn(typeof(CommonServiceApplicationModule), typeof(CommonServiceEntityFrameworkCoreModule), typeof(AbpAspNetCoreMvcModule))]
+/// <summary>
+/// The service with its data layer, its HTTP API, sign-in by the sign-in server's tokens and its
+/// events on the RabbitMQ broker.
+/// </summary>
+[DependsOn(typeof(CommonServiceApplicationModule), typeof(CommonServiceEntityFrameworkCoreModule), typeof(AbpAspNetCoreMvcModule), typeof(AbpEventBusRabbitMqModule))]
 public class CommonServiceHostModule : AbpModule
 {
     public override void ConfigureServices(ServiceConfigurationContext context)
