@@ -3,7 +3,7 @@ using Volo.Abp.Application.Dtos;
 
 namespace Sylavex.CommonService.ModelProps.Dtos;
 
-public class ModelPropDto : EntityDto<Guid>
+public class CreateUpdateModelPropDto
 {
     public string ModuleName { get; set; }
     public string ModelName { get; set; }
@@ -24,25 +24,9 @@ public class ModelPropDto : EntityDto<Guid>
     public int VFormColLg { get; set; }
 }
 
-public class CreateUpdateModelPropDto
+public class ModelPropDto : CreateUpdateModelPropDto
 {
-    public string ModuleName { get; set; }
-    public string ModelName { get; set; }
-    public int ModelType { get; set; }
-    public string PropName { get; set; }
-    public string PropLabel { get; set; }
-    public string PropType { get; set; }
-    public int VTNum { get; set; }
-    public bool VTFlagShow { get; set; }
-    public string VTAlign { get; set; }
-    public bool VTSorable { get; set; }
-    public string VTWidth { get; set; }
-    public int VFormNum { get; set; }
-    public bool VFFlagShow { get; set; }
-    public bool VFFlagReadonly { get; set; }
-    public string VFormType { get; set; }
-    public int VFormCol { get; set; }
-    public int VFormColLg { get; set; }
+    public Guid Id { get; set; }
 }
 
 /// <summary>The cached shape behind the grid headers; ModelType reads "ModuleName.ModelName".</summary>
