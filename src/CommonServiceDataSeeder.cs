@@ -11,11 +11,12 @@ namespace Sylavex.CommonService;
 
 /// <summary>
 /// Seeds the admin role and user (admin@abp.io), the roles that provisioning assigns, and grants the
-/// admin role every permission the services name. Seeding twice adds nothing.
+/// admin role every permission the services name, saved with the unit of work. Seeding twice adds
+/// nothing.
 /// </summary>
 public class CommonServiceDataSeeder(IdentityUserManager userManager, IdentityRoleManager roleManager, AbpDbContext dbContext) : ITransientDependency
 {
-    public static readonly string[] Permissions = new[] { "DataDictionary", "DataDictionaryDetail", "FileStoring", "Organization", "Menu", "Model" }
+    private static readonly string[] Permissions = new[] { "DataDictionary", "DataDictionaryDetail", "FileStoring", "Organization", "Menu", "Model" }
         .SelectMany(name => new[] { "", ".Create", ".Update", ".Delete" }.Select(action => "CommonService." + name + action))
         .Append("CommonService.ModelProp").ToArray();
 
@@ -37,7 +38,6 @@ public class CommonServiceDataSeeder(IdentityUserManager userManager, IdentityRo
             if (!await dbContext.PermissionGrants.AnyAsync(g => g.Name == permission && g.ProviderName == "R" && g.ProviderKey == "admin"))
                 dbContext.PermissionGrants.Add(new PermissionGrant { Name = permission, ProviderName = "R", ProviderKey = "admin" });
         }
-        await dbContext.SaveChangesAsync();
     }
 
     private async Task AddRoleAsync(Guid id, string name)
