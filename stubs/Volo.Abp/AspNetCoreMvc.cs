@@ -81,13 +81,15 @@ public class AppServiceConvention : IApplicationModelConvention
                 foreach (var (action, (verb, template)) in overloads.OrderByDescending(r => r.Action.Parameters.Count).Select((r, i) => (r.Action,
                     i == 0 ? r.Route : (r.Route.Verb, r.Route.Template + "/by-" + string.Join("-and-", r.Action.Parameters.Select(p => Kebab(p.ParameterName)))))))
                 {
-                    action.Selectors.Clear();
-                    action.Selectors.Add(new SelectorModel
+                    var selector = new SelectorModel
                     {
                         AttributeRouteModel = new AttributeRouteModel(new RouteAttribute(template)),
                         ActionConstraints = { new HttpMethodActionConstraint([verb]) },
                         EndpointMetadata = { new HttpMethodMetadata([verb]) }
-                    });
+                    };
+                    foreach (var attribute in action.Attributes) selector.EndpointMetadata.Add(attribute);
+                    action.Selectors.Clear();
+                    action.Selectors.Add(selector);
                     foreach (var parameter in action.Parameters) Bind(parameter, verb);
                 }
             }
