@@ -128,13 +128,16 @@ public class AppServiceConvention : IApplicationModelConvention
     private static string Kebab(string name) => Regex.Replace(name, "(?<=[a-z0-9])([A-Z])|(?<=[A-Z])([A-Z][a-z])", "-$1$2").ToLowerInvariant();
 }
 
-/// <summary>Runs each action in the request's unit of work, completed when the action succeeds.</summary>
+/// <summary>
+/// Runs each action in the request's unit of work, completed when the action succeeds; a request
+/// other than GET runs it in a database transaction, rolled back when the action fails.
+/// </summary>
 public class UnitOfWorkActionFilter : IAsyncActionFilter
 {
     public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
     {
         var manager = context.HttpContext.RequestServices.GetRequiredService<UnitOfWorkManager>();
-        using var unitOfWork = manager.Begin();
+        using var unitOfWork = manager.Begin(isTransactional: !HttpMethods.IsGet(context.HttpContext.Request.Method));
         var executed = await next();
         if (executed.Exception == null || executed.ExceptionHandled) await unitOfWork.CompleteAsync();
     }

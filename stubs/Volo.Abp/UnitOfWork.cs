@@ -1,5 +1,8 @@
 // Stand-in for ABP's unit of work (Volo.Abp.Uow), written from its callers: one unit of work per
 // DI scope; completing it saves the scope's DbContext, then runs what waited for the save (events).
+// A transactional one holds a transaction of that DbContext, committed on completion and rolled back
+// when it is disposed uncompleted.
+using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.EntityFrameworkCore;
 
@@ -28,14 +31,15 @@ public class UnitOfWorkManager
     public IUnitOfWork? Current { get; private set; }
 
     /// <summary>Begins the scope's unit of work; call it only where Current is null.</summary>
-    public IUnitOfWork Begin()
+    public IUnitOfWork Begin(bool isTransactional = false)
     {
-        var unitOfWork = new UnitOfWork(_serviceProvider, AmbientUnitOfWork.Value, () => Current = null);
+        var transaction = isTransactional ? _serviceProvider.GetRequiredService<AbpDbContext>().Database.BeginTransaction() : null;
+        var unitOfWork = new UnitOfWork(_serviceProvider, AmbientUnitOfWork.Value, () => Current = null, transaction);
         Current = AmbientUnitOfWork.Value = unitOfWork;
         return unitOfWork;
     }
 
-    private class UnitOfWork(IServiceProvider serviceProvider, UnitOfWork? outer, Action ended) : IUnitOfWork
+    private class UnitOfWork(IServiceProvider serviceProvider, UnitOfWork? outer, Action ended, IDbContextTransaction? transaction) : IUnitOfWork
     {
         private readonly Queue<Func<Task>> _completedHandlers = new();
 
@@ -44,11 +48,13 @@ public class UnitOfWorkManager
         public async Task CompleteAsync()
         {
             await serviceProvider.GetRequiredService<AbpDbContext>().SaveChangesAsync();
+            if (transaction != null) await transaction.CommitAsync();
             while (_completedHandlers.TryDequeue(out var handler)) await handler();
         }
 
         public void Dispose()
         {
+            transaction?.Dispose();
             ended();
             AmbientUnitOfWork.Value = outer;
         }
