@@ -57,9 +57,9 @@ namespace Sylavex.CommonService
                 }
                 catch (Exception ex)
                 {
-                    // Swallowing the exception lets the handler return normally, so the event is
-                    // not redelivered.
-                    Console.WriteLine("处理失败，已丢弃: " + ex.Message); 
+                    // Rethrown, so the unit of work is not committed and the bus sees the failure.
+                    Console.WriteLine("处理失败: " + ex.Message);
+                    throw;
                 }
 
             }

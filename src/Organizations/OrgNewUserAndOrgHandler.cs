@@ -38,8 +38,7 @@ public class OrgNewUserAndOrgHandler :IDistributedEventHandler<EntityCreatedEto<
       CategoryId = (short)3,
       Enabled = true,
     };
-    // Any failure is swallowed and only logged to the console, so the bus sees the event as
-    // handled and will not redeliver it.
+    // Any failure is logged to the console and rethrown, so the bus sees the event as failed.
     try
     {
       var organizationDto= await _organizationAppService.CreateOrganizationAsync(createUpdateOrganizationDto).ConfigureAwait(false);
@@ -57,7 +56,8 @@ public class OrgNewUserAndOrgHandler :IDistributedEventHandler<EntityCreatedEto<
     }
     catch (Exception ex)
     {
-      Console.WriteLine("处理失败，已丢弃: " + ex.Message);
+      Console.WriteLine("处理失败: " + ex.Message);
+      throw;
     }
   }
 }

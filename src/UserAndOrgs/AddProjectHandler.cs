@@ -70,9 +70,10 @@ public class AddProjectHandler : IDistributedEventHandler<AddProjectUserOrgEto>,
         }
         catch (Exception ex)
         {
-            // Failures are only written to the console and not rethrown, so the event bus sees the
-            // event as handled.
-            Console.WriteLine("处理失败，已丢弃: " + ex.Message);
+            // Failures are written to the console and rethrown, so the event bus sees the event as
+            // failed.
+            Console.WriteLine("处理失败: " + ex.Message);
+            throw;
         }
     }
 }

@@ -58,8 +58,9 @@ public class AddSectionHandler : IDistributedEventHandler<AddSectionUserOrgEto>,
         }
         catch (Exception ex)
         {
-            // Errors are logged and swallowed, so the event counts as handled.
-            Console.WriteLine("处理失败，已丢弃: " + ex.Message);
+            // Errors are logged and rethrown, so the event counts as failed.
+            Console.WriteLine("处理失败: " + ex.Message);
+            throw;
         }
     }
 }

@@ -47,7 +47,7 @@ public class OldUserHandler : IDistributedEventHandler<UserAndOrgEto>, ITransien
             };
             try
             {
-                // If creation throws, nothing is published and the catch below drops the event.
+                // If creation throws, nothing is published and the catch below rethrows.
                 var user = await _userAppService.CreateUser(dto).ConfigureAwait(false);
 
                 await _distributedEventBus.PublishAsync( new UserCreateEto {
@@ -58,9 +58,9 @@ public class OldUserHandler : IDistributedEventHandler<UserAndOrgEto>, ITransien
             }
             catch (Exception ex)
             {
-                // Failures are only printed and swallowed, so this event is not retried and a
-                // later copy of it will try creation again.
-                Console.WriteLine("处理失败，已丢弃: " + ex.Message);
+                // Failures are printed and rethrown, so the bus sees the event as failed.
+                Console.WriteLine("处理失败: " + ex.Message);
+                throw;
             }
         }
     }

@@ -57,10 +57,10 @@ public class UserNewUserAndOrgHandler : IDistributedEventHandler<EntityCreatedEt
         }
         catch (Exception ex)
         {
-            // Any exception from creation or publishing is written to the console and swallowed,
-            // so the event counts as handled and is not redelivered; the record stays without a
-            // user.
-            Console.WriteLine("处理失败，已丢弃: " + ex.Message);
+            // Any exception from creation or publishing is written to the console and rethrown,
+            // so the event counts as failed.
+            Console.WriteLine("处理失败: " + ex.Message);
+            throw;
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for ABP's distributed event bus (Volo.Abp.EventBus), written from its callers. Events
 // are delivered in-process: each handler runs in its own DI scope and unit of work, with no
 // signed-in user. An event published with onUnitOfWorkComplete waits for the running unit of work.
+// A handler that fails does not stop the others; its exception is thrown once all have run.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Volo.Abp.DependencyInjection;
@@ -67,17 +68,27 @@ namespace Volo.Abp.EventBus.Distributed
         public async Task TriggerHandlersAsync(Type eventType, object eventData)
         {
             var handlerInterface = typeof(IDistributedEventHandler<>).MakeGenericType(eventType);
+            var exceptions = new List<Exception>();
             foreach (var handlerType in Options.Handlers.Where(handlerInterface.IsAssignableFrom))
             {
-                using var scope = ScopeFactory.CreateScope();
-                using var anonymous = scope.ServiceProvider.GetRequiredService<ICurrentPrincipalAccessor>().Change(null);
-                await scope.ServiceProvider.GetRequiredService<UnitOfWorkManager>().RunAsync(async () =>
+                try
                 {
-                    var handler = scope.ServiceProvider.GetRequiredService(handlerType);
-                    await (Task)handlerInterface.GetMethod("HandleEventAsync")!.Invoke(handler, [eventData])!;
-                    return true;
-                });
+                    using var scope = ScopeFactory.CreateScope();
+                    using var anonymous = scope.ServiceProvider.GetRequiredService<ICurrentPrincipalAccessor>().Change(null);
+                    await scope.ServiceProvider.GetRequiredService<UnitOfWorkManager>().RunAsync(async () =>
+                    {
+                        var handler = scope.ServiceProvider.GetRequiredService(handlerType);
+                        await (Task)handlerInterface.GetMethod("HandleEventAsync")!.Invoke(handler, [eventData])!;
+                        return true;
+                    });
+                }
+                catch (Exception exception)
+                {
+                    exceptions.Add(exception);
+                }
             }
+            if (exceptions.Count == 1) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(exceptions[0]);
+            if (exceptions.Count > 1) throw new AggregateException(exceptions);
         }
     }
 }

@@ -90,6 +90,7 @@ public class ProvisioningTests : CommonServiceTestBase
         await UpperAsync("Water");
         await PublishAsync(Project("P001", "市", "Owner/Dept"));
         await PublishAsync(new AddSectionUserOrgEto { SectionNumber = "S001", ProjectNumber = "P404" });
+        await Assert.ThrowsAsync<NullReferenceException>(() => PublishAsync(Project("P009", "市", null)));
         Assert.Equal(2, (await RowsAsync()).Count);
 
         // Outside "市" the water management short name is the upper organisation.
@@ -101,22 +102,31 @@ public class ProvisioningTests : CommonServiceTestBase
     public async Task The_link_is_made_by_whichever_half_finishes_second()
     {
         await UpperAsync("Owner");
-        // In a chain the user half finishes first; here it fails at first, its user name being taken.
+        // In a chain the user half finishes first; here it fails at first, its user name being taken,
+        // and the bus hears of it.
         var taken = await AddUserAsync("P003");
-        await PublishAsync(Project("P003", "市", "Owner/Dept"));
+        await Assert.ThrowsAsync<Volo.Abp.BusinessException>(() => PublishAsync(Project("P003", "市", "Owner/Dept")));
         Assert.Empty(Sent<SetProjectCascadedIdEto>());
         Assert.True((await RowsAsync()).Single(x => x.UserName == "P003").FlagOrganizationGen);
 
         await PublishAsync(new UserCreateEto { UserId = taken, UserName = "P003" });
         Assert.Equal((await OrgAsync("P003")).CascadeId, Assert.Single(Sent<SetProjectCascadedIdEto>()).CascadeId);
         Assert.Equal(taken, Assert.Single(await WithUnitOfWorkAsync(sp => sp.GetRequiredService<IUserOrganizationRepository>().GetListAsync())).UserId);
+
+        // The organisation half fails the same way when its name is taken.
+        await GetService<IOrganizationAppService>().CreateAsync(new CreateUpdateOrganizationDto { Name = "P004" });
+        await Assert.ThrowsAsync<Volo.Abp.BusinessException>(() => PublishAsync(Project("P004", "市", "Owner/Dept")));
+        Assert.False((await RowsAsync()).Single(x => x.UserName == "P004").FlagOrganizationGen);
     }
 
     [Fact]
     public async Task A_created_row_takes_the_id_of_its_upper_organisation()
     {
         var owner = await UpperAsync("Owner");
-        await WithUnitOfWorkAsync(sp => sp.GetRequiredService<IUserAndOrgRepository>().InsertAsync(new UserAndOrg { UpperOrganizationNameShort = "Owner" }));
+        await WithUnitOfWorkAsync(sp => sp.GetRequiredService<IUserAndOrgRepository>().InsertAsync(new UserAndOrg
+        {
+            UserName = "U1", PasswordInit = "U1@Pwd1x", RoleNames = "建管-项目用户", OrganizationNameShort = "U1", UpperOrganizationNameShort = "Owner"
+        }));
         Assert.Equal(owner.Id, (await RowsAsync()).Single(x => x.UpperOrganizationNameShort == "Owner").UpperOrganizationID);
     }
 
@@ -135,8 +145,10 @@ public class ProvisioningTests : CommonServiceTestBase
         Assert.Equal((await UserAsync("old1")).Id, Assert.Single(Sent<UserCreateEto>()).UserId);
 
         await PublishAsync(new UserAndOrgEto { UserName = "old2", PasswordInit = "Old2@Pwd1", OrganizationNameShort = "Old2", FlagOrganizationGen = true, FlagUserGen = true });
-        // A user that cannot be created is dropped without an event.
-        await PublishAsync(new UserAndOrgEto { UserName = "old3", PasswordInit = "weak", OrganizationNameShort = "Old3", FlagOrganizationGen = true });
+        // A user or an organisation that cannot be created fails the event, and sends none.
+        await Assert.ThrowsAsync<Volo.Abp.BusinessException>(() =>
+            PublishAsync(new UserAndOrgEto { UserName = "old3", PasswordInit = "weak", OrganizationNameShort = "Old3", FlagOrganizationGen = true }));
+        await Assert.ThrowsAsync<Volo.Abp.BusinessException>(() => PublishAsync(new UserAndOrgEto { OrganizationNameShort = "Old1", FlagUserGen = true }));
         Assert.Equal((null, null, null), (await OrgAsync("Old2"), await UserAsync("old2"), await UserAsync("old3")));
         Assert.Single(Sent<UserCreateEto>());
     }
@@ -144,11 +156,9 @@ public class ProvisioningTests : CommonServiceTestBase
     [Fact]
     public async Task Keycloak_user_flag_is_set_on_every_row_of_that_user_name()
     {
-        await WithUnitOfWorkAsync(async sp =>
-        {
-            await sp.GetRequiredService<IUserAndOrgRepository>().InsertManyAsync([new UserAndOrg { UserName = "K001" }, new UserAndOrg { UserName = "k001" }, new UserAndOrg { UserName = "K002" }]);
-            return true;
-        });
+        foreach (var userName in new[] { "K001", "k001", "K002" })
+            await WithUnitOfWorkAsync(sp => sp.GetRequiredService<CommonServiceDbContext>().Database.ExecuteSqlInterpolatedAsync(
+                $"INSERT INTO UserAndOrgs (Id, UserName, FlagUserGen, FlagOrganizationGen, FlagKeycloakUserGen) VALUES ({Guid.NewGuid()}, {userName}, 0, 0, 0)"));
         await PublishAsync(new GenKeycloakUserEto { UserName = "k001", FlagKeycloakUserGen = true });
         Assert.Equal([("K001", true), ("K002", false), ("k001", true)], (await RowsAsync()).Select(x => (x.UserName, x.FlagKeycloakUserGen)).OrderBy(x => x.UserName, StringComparer.Ordinal));
     }
