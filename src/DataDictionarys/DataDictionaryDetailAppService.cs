@@ -127,10 +127,10 @@ public class DataDictionaryDetailAppService : CrudAppService<
                 if (master != null)
                 {
                     item.Pid = master.Id;
-                    // A row whose label already exists in the database under that dictionary is
-                    // skipped.
+                    // A row whose label already exists in the database or earlier in the file under
+                    // that dictionary is skipped.
                     var select = await _repository.FirstOrDefaultAsync(x => x.Pid == item.Pid &&x.Label==item.Label);
-                    if (select==null) dtos.Add(item);
+                    if (select==null && !dtos.Any(x => x.Pid == item.Pid && x.Label == item.Label)) dtos.Add(item);
                 }
             }
 

@@ -130,9 +130,9 @@ public class FileStoringAppService :
 
     private byte[] CompressImage(byte[] imageBytes, int quality)
     {
-        if (imageBytes == null || imageBytes.Length == 0)
+        if (imageBytes == null || imageBytes.Length == 0 || Image.DetectFormat(imageBytes) == null)
         {
-            throw new ArgumentException("Invalid image byte array.");
+            return imageBytes;
         }
 
         using (var inputStream = new MemoryStream(imageBytes))

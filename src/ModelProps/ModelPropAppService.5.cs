@@ -60,7 +60,6 @@ namespace Sylavex.CommonService.ModelProps
             return new PagedResultDto<ModelPropDto>(list.Count(), list);
         }
 
-        [AllowAnonymous]
         public async Task<PagedResultDto<ModelPropDto>> UploadDataAsync(List<CreateUpdateModelPropDto> input)
         {
             var entity = ObjectMapper.Map<List<CreateUpdateModelPropDto>, List<ModelProp>>(input);

@@ -87,7 +87,7 @@ public partial class ModelPropAppService
                 case 2:
                     sline = "{{ '::Enum:";
                     sline += modelProp.PropName;
-                    sline += ":' + element.type";
+                    sline += ":' + element." + modelProp.PropName.ToCamelCase();
                     sline += " | abpLocalization }}";
                     sb.AppendLine(sline);
                     break;
@@ -121,9 +121,10 @@ public partial class ModelPropAppService
 
        
 
-        // The file name comes from the numeric modelType, so every generated name and class for
-        // one type shares the same stem.
-        string fileName = modelType.ToString().ToKebabCase() + ".component.html";
+        // The file name comes from the model's name, so every generated name and class for one type
+        // shares the same stem, which begins with a letter as TypeScript names must.
+        string modelName = modelPropList.First().ModelName;
+        string fileName = modelName.ToKebabCase() + ".component.html";
         WriteToText(sb, fileName, from: "tablecomponent");
 
 
@@ -134,27 +135,27 @@ public partial class ModelPropAppService
         sb.AppendLine("import { NgModule } from '@angular/core';");
         sb.AppendLine("import { SharedModule } from 'src/app/shared/shared.module';");
         sline = "import { ";
-        sline += modelType.ToString();
+        sline += modelName;
         sline += "RoutingModule } from './";
-        sline += modelType.ToString().ToKebabCase();
+        sline += modelName.ToKebabCase();
         sline += "-routing.module';";
         sb.AppendLine(sline);
         sline = "import { ";
-        sline += modelType.ToString();
+        sline += modelName;
         sline += "Component } from './";
-        sline += modelType.ToString().ToKebabCase();
+        sline += modelName.ToKebabCase();
         sline += ".component';";
         sb.AppendLine(sline);
 
         sb.AppendLine("@NgModule({");
         sb.AppendLine("declarations: [");
 
-        sline = modelType.ToString() + "Component";
+        sline = modelName + "Component";
         sb.AppendLine(sline);
         sb.AppendLine(" ],");
         sb.AppendLine("imports: [");
         sb.AppendLine("SharedModule,");
-        sline = modelType.ToString() + "RoutingModule";
+        sline = modelName + "RoutingModule";
         sb.AppendLine(sline);
         sb.AppendLine(" ]");
 
@@ -162,10 +163,10 @@ public partial class ModelPropAppService
 
 
         sline = "export class ";
-        sline += modelType.ToString() + "Module { }";
+        sline += modelName + "Module { }";
         sb.AppendLine(sline);
 
-        fileName = modelType.ToString().ToKebabCase() + ".module.ts";
+        fileName = modelName.ToKebabCase() + ".module.ts";
         WriteToText(sb, fileName, from: "tablecomponent");
 
         //component.ts
@@ -177,42 +178,42 @@ public partial class ModelPropAppService
         sb.AppendLine("import { PageEvent } from '@angular/material/paginator';");
         sb.AppendLine("import { Sort } from '@angular/material/sort';");
         sline = "import { ";
-        sline += modelType.ToString();
+        sline += modelName;
         sline += "Service } from '@proxy/";
         sline += "project-module/";
-        sline += modelType.ToString().ToKebabCase() + "s/" + modelType.ToString().ToKebabCase();
+        sline += modelName.ToKebabCase() + "s/" + modelName.ToKebabCase();
         sline += ".service';";
         sb.AppendLine(sline);
         sline = "import { ";
-        sline += modelType.ToString();
+        sline += modelName;
         sline += "Dto } from '@proxy/";
         sline += "project-module/";
-        sline += modelType.ToString().ToKebabCase() + "s/dtos/models';";
+        sline += modelName.ToKebabCase() + "s/dtos/models';";
         sb.AppendLine(sline);
 
         sb.AppendLine(" @Component({");
         sline = "selector: 'app-";
-        sline += modelType.ToString().ToKebabCase();
+        sline += modelName.ToKebabCase();
         sline += "',";
         sb.AppendLine(sline);
         sline = "templateUrl: './";
-        sline += modelType.ToString().ToKebabCase();
+        sline += modelName.ToKebabCase();
         sline += ".component.html',";
         sb.AppendLine(sline);
         sline = "styleUrls: ['./";
-        sline += modelType.ToString().ToKebabCase();
+        sline += modelName.ToKebabCase();
         sline += ".component.scss'],";
         sb.AppendLine(sline);
         sb.AppendLine("providers: [ListService],");
         sb.AppendLine("  })");
         sline = "export class ";
-        sline += modelType.ToString();
+        sline += modelName;
         sline += "Component implements OnInit {";
         sb.AppendLine(sline);
 
-        sline = modelType.ToString().ToCamelCase();
+        sline = modelName.ToCamelCase();
         sline += " = { items: [], totalCount: 0 } as PagedResultDto<";
-        sline += modelType.ToString();
+        sline += modelName;
         sline += "Dto>;";
         sb.AppendLine(sline);
 
@@ -226,9 +227,9 @@ public partial class ModelPropAppService
         sb.AppendLine("constructor(");
         sb.AppendLine("public readonly list: ListService,");
         sline = "private ";
-        sline += modelType.ToString().ToCamelCase();
+        sline += modelName.ToCamelCase();
         sline += "Service: ";
-        sline += modelType.ToString();
+        sline += modelName;
         sline += "Service";
         sb.AppendLine(sline);
         sb.AppendLine(" ) {");
@@ -240,19 +241,19 @@ public partial class ModelPropAppService
 
         sb.AppendLine("ngOnInit() {");
         sline = "const ";
-        sline += modelType.ToString().ToCamelCase();
+        sline += modelName.ToCamelCase();
         sline += "StreamCreator = (query) => this.";
-        sline += modelType.ToString().ToCamelCase();
+        sline += modelName.ToCamelCase();
         sline += "Service";
         sline += " .getList(query);";
         sb.AppendLine(sline);
 
         sline = "this.list.hookToQuery(";
-        sline += modelType.ToString().ToCamelCase();
+        sline += modelName.ToCamelCase();
         sline += "StreamCreator).subscribe((response) => {";
         sb.AppendLine(sline);
         sline = "this.";
-        sline += modelType.ToString().ToCamelCase();
+        sline += modelName.ToCamelCase();
         sline += " = response;";
         sb.AppendLine(sline);
         sb.AppendLine(" });");
@@ -269,7 +270,7 @@ public partial class ModelPropAppService
 
         sb.AppendLine("}");
 
-        fileName = modelType.ToString().ToKebabCase() + ".component.ts";
+        fileName = modelName.ToKebabCase() + ".component.ts";
         WriteToText(sb, fileName, from: "tablecomponent");
 
         return true;
@@ -285,6 +286,7 @@ public partial class ModelPropAppService
         // The form uses its own order and show flag, independent of the table settings, so a
         // property can appear in one and not the other.
         var modelPropList = query.Where(x => x.VFormNum > 0 & x.VFFlagShow).OrderBy(x => x.VFormNum).ToList();
+        string modelName = query.First().ModelName;
 
         Dictionary<int, string> typeDict = new() { { 1, "v-text-field" }, { 2, "v-select" }, { 3, "v-check" }, { 4, "v-date-picker" } };
         System.Text.StringBuilder sb = new();
@@ -357,7 +359,7 @@ public partial class ModelPropAppService
         sb.AppendLine(formStackList.Pop());
 
 
-        string fileName = modelType.ToString().ToKebabCase() + "-form.component.html";
+        string fileName = modelName.ToKebabCase() + "-form.component.html";
         WriteToText(sb, fileName, from: "formcomponent");
 
 
@@ -368,40 +370,40 @@ public partial class ModelPropAppService
         sb.AppendLine("import { Component, OnInit } from '@angular/core';");
         sb.AppendLine("import { FormBuilder, FormGroup, Validators } from '@angular/forms';");
         sline = "import { ";
-        sline += modelType.ToString();
+        sline += modelName;
         sline += "Service } from '@proxy/";
         sline += "project-module/";
-        sline += modelType.ToString().ToKebabCase() + "s/" + modelType.ToString().ToKebabCase();
+        sline += modelName.ToKebabCase() + "s/" + modelName.ToKebabCase();
         sline += ".service';";
         sb.AppendLine(sline);
         sline = "import { ";
-        sline += modelType.ToString();
+        sline += modelName;
         sline += "Dto } from '@proxy/";
         sline += "project-module/";
-        sline += modelType.ToString().ToKebabCase() + "s/dtos/models';";
+        sline += modelName.ToKebabCase() + "s/dtos/models';";
         sb.AppendLine(sline);
 
         sb.AppendLine(" @Component({");
         sline = "selector: 'app-";
-        sline += modelType.ToString().ToKebabCase();
+        sline += modelName.ToKebabCase();
         sline += "-form',";
         sb.AppendLine(sline);
         sline = "templateUrl: './";
-        sline += modelType.ToString().ToKebabCase();
+        sline += modelName.ToKebabCase();
         sline += "-form.component.html',";
         sb.AppendLine(sline);
         sline = "styleUrls: ['./";
-        sline += modelType.ToString().ToKebabCase();
+        sline += modelName.ToKebabCase();
         sline += "-form.component.scss'],";
         sb.AppendLine(sline);
         sb.AppendLine("providers: [],");
         sb.AppendLine("  })");
         sline = "export class ";
-        sline += modelType.ToString();
+        sline += modelName;
         sline += "FormComponent implements OnInit {";
         sb.AppendLine(sline);
 
-        sline = "item:" + modelType.ToString() + "Dto;";
+        sline = "item:" + modelName + "Dto;";
         sb.AppendLine(sline);
         sline = "form: FormGroup;";
         sb.AppendLine(sline);
@@ -429,7 +431,7 @@ public partial class ModelPropAppService
         sb.AppendLine(sline);
 
        
-        fileName = modelType.ToString().ToKebabCase() + "-form.component.ts";
+        fileName = modelName.ToKebabCase() + "-form.component.ts";
         WriteToText(sb, fileName, from: "formcomponent");
 
         return true;

@@ -157,7 +157,7 @@ namespace Sylavex.CommonService.Models
             List<Sylavex.CommonService.Models.Dtos.CreateUpdateModelDto> items = new List<Sylavex.CommonService.Models.Dtos.CreateUpdateModelDto>();
             foreach (var item in list)
             {
-                var result = items.Where(x => x.ModelName == item.ModelName);
+                var result = items.Where(x => x.ModuleName == item.ModuleName && x.ModelName == item.ModelName);
                 if (result.Count() == 0)
                     items.Add(item);
             }

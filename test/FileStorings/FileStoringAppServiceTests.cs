@@ -61,6 +61,11 @@ public class FileStoringAppServiceTests : CommonServiceTestBase
         await Service.DeleteAsync(text.Id);
         Assert.False(System.IO.File.Exists(BlobPath(text.Id)));
         Assert.Equal(1, (await Service.GetListAsync(new GetInputDto())).TotalCount);
+
+        // An image that cannot be decoded is listed and read as it was stored.
+        var svg = await Service.Upload(File("logo.svg", "image/svg+xml", "<svg/>"u8.ToArray()));
+        Assert.Equal("<svg/>"u8.ToArray(), (await Service.GetListAsync(new GetInputDto())).Items.Single(x => x.Id == svg.Id).BlobContent);
+        Assert.Equal("<svg/>"u8.ToArray(), (await Service.GetAsync(svg.Id)).BlobContent);
     }
 
     [Fact]

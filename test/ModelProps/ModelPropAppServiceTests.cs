@@ -141,19 +141,25 @@ public class ModelPropAppServiceTests : CommonServiceTestBase
     public async Task Angular_table_and_form_code_is_written_in_column_order()
     {
         await SeedAsync();
+        var kind = Prop("Kind", 3, 0);
+        kind.PropType = "v-select";
+        await Service.CreateAsync(kind);
         Assert.True(await Service.GetGenerateAngularMaterialTableCodeAsync(7));
         Assert.True(await Service.GetGenerateAngularMaterialFormCodeAsync(7));
 
         var table = Path.Combine(Folder, "code", "tablecomponent");
-        Assert.Equal(["7.component.html", "7.component.ts", "7.module.ts"], Directory.GetFiles(table).Select(Path.GetFileName).Order());
-        var html = File.ReadAllText(Path.Combine(table, "7.component.html"));
+        Assert.Equal(["station.component.html", "station.component.ts", "station.module.ts"], Directory.GetFiles(table).Select(Path.GetFileName).Order());
+        var html = File.ReadAllText(Path.Combine(table, "station.component.html"));
         Assert.True(html.IndexOf("matColumnDef=\"code\"") < html.IndexOf("matColumnDef=\"stationName\""));
         Assert.DoesNotContain("hidden", html);
-        Assert.Contains("columns: string[] = ['code','stationName',];", File.ReadAllText(Path.Combine(table, "7.component.ts")));
+        Assert.Contains("{{ '::Enum:Kind:' + element.kind | abpLocalization }}", html);
+        var component = File.ReadAllText(Path.Combine(table, "station.component.ts"));
+        Assert.Contains("columns: string[] = ['code','stationName','kind',];", component);
+        Assert.Contains("export class StationComponent implements OnInit {", component);
 
-        var form = File.ReadAllText(Path.Combine(Folder, "code", "formcomponent", "7-form.component.html"));
+        var form = File.ReadAllText(Path.Combine(Folder, "code", "formcomponent", "station-form.component.html"));
         Assert.Equal(["stationName", "hidden", "code"], System.Text.RegularExpressions.Regex.Matches(form, "formControlName='(\\w+)'").Select(m => m.Groups[1].Value));
         Assert.Contains("{{'::Code' | abpLocalization}}", form);
-        Assert.Contains("hidden: [this.item?.hidden || null ],", File.ReadAllText(Path.Combine(Folder, "code", "formcomponent", "7-form.component.ts")));
+        Assert.Contains("hidden: [this.item?.hidden || null ],", File.ReadAllText(Path.Combine(Folder, "code", "formcomponent", "station-form.component.ts")));
     }
 }

@@ -62,10 +62,11 @@ public class ModelAppServiceTests : CommonServiceTestBase
     {
         await Service.CreateAsync(Model("Water", "Station", 1, "old"));
         var result = await Service.ImportDataFromUploadTxt(ImportFile(
-            "ModuleName\tModelName\tModelLabel\tModelType", "Water\tStation\tnew\t1", "Water\tRiver\triver\t2", "Water\tRiver\tagain\t3"));
+            "ModuleName\tModelName\tModelLabel\tModelType", "Water\tStation\tnew\t1", "Water\tRiver\triver\t2", "Water\tRiver\tagain\t3", "Land\tRiver\tland\t4"));
 
-        Assert.Equal(2, result.TotalCount);
+        Assert.Equal(3, result.TotalCount);
         var stored = (await Service.getListByModuleName("Water")).OrderBy(x => x.ModelType).ToList();
         Assert.Equal([("Station", "new"), ("River", "river")], stored.Select(x => (x.ModelName, x.ModelLabel)));
+        Assert.Equal("land", Assert.Single(await Service.getListByModuleName("Land")).ModelLabel);
     }
 }
