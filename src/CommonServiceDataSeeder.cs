@@ -18,7 +18,7 @@ public class CommonServiceDataSeeder(IdentityUserManager userManager, IdentityRo
 {
     private static readonly string[] Permissions = new[] { "DataDictionary", "DataDictionaryDetail", "FileStoring", "Organization", "Menu", "Model" }
         .SelectMany(name => new[] { "", ".Create", ".Update", ".Delete" }.Select(action => "CommonService." + name + action))
-        .Append("CommonService.ModelProp").ToArray();
+        .Append("CommonService.ModelProp").Append("CommonService.Keycloak").ToArray();
 
     public async Task SeedAsync()
     {

@@ -96,6 +96,13 @@ public abstract class CommonServiceTestBase : IAsyncLifetime
         return user.Id;
     });
 
+    /// <summary>Takes the permission from the admin role.</summary>
+    protected Task RevokeAsync(string permission) => WithUnitOfWorkAsync(async sp =>
+    {
+        await sp.GetRequiredService<Volo.Abp.PermissionManagement.IPermissionManager>().SetForRoleAsync("admin", permission, false);
+        return true;
+    });
+
     /// <summary>Links the user to the organisation.</summary>
     protected Task LinkAsync(Guid userId, Guid organizationId) => WithUnitOfWorkAsync(sp =>
         sp.GetRequiredService<IUserOrganizationRepository>().InsertAsync(new UserOrganization(null, userId, organizationId)));

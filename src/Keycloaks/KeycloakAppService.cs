@@ -28,7 +28,7 @@ using ProtocolMappersKeycloak = Keycloak.Net.Models.ProtocolMappers;
 
 namespace Sylavex.CommonService.Keycloaks
 {
-    [Authorize]
+    [Authorize("CommonService.Keycloak")]
     public class KeycloakAppService : ApplicationService, IKeycloakAppService
     {
         private readonly IObjectMapper _objectMapper;
@@ -76,10 +76,9 @@ namespace Sylavex.CommonService.Keycloaks
             if (accessTokenLifespan != 1800)
             {
                 masterRealm.AccessTokenLifespan = 1800;
+                masterRealm.RefreshTokenMaxReuse = 54000;
                 await _keycloakClient.UpdateRealmAsync(_keycloakOptions.RealmName, masterRealm).ConfigureAwait(false);
             }
-
-            masterRealm.RefreshTokenMaxReuse = 54000;
         }
 
         private async Task UpdateAdminUserAsync()

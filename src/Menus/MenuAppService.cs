@@ -82,11 +82,24 @@ public class MenuAppService : CrudAppService<Menu, MenuDto, Guid, MenuGetListInp
 
     public async override Task<MenuDto> UpdateAsync(Guid id, CreateUpdateMenuDto input)
     {
-        await _menuCache.RemoveAsync("MenuCacheDtoList");
-
         var dto = await base.UpdateAsync(id, input);
 
+        await _menuCache.RemoveAsync("MenuCacheDtoList");
+
         return dto;
+    }
+
+    public async override Task<MenuDto> CreateAsync(CreateUpdateMenuDto input)
+    {
+        var dto = await base.CreateAsync(input);
+        await _menuCache.RemoveAsync("MenuCacheDtoList");
+        return dto;
+    }
+
+    public async override Task DeleteAsync(Guid id)
+    {
+        await base.DeleteAsync(id);
+        await _menuCache.RemoveAsync("MenuCacheDtoList");
     }
 
     public async override Task<PagedResultDto<MenuDto>> GetListAsync(MenuGetListInput input)
@@ -235,6 +248,7 @@ public class MenuAppService : CrudAppService<Menu, MenuDto, Guid, MenuGetListInp
 
     public async Task DeleteList(List<Guid> ids)
     {
+        await CheckPolicyAsync(DeletePolicyName);
         foreach (Guid id in ids)
         {
             await _menuRepository.DeleteAsync(id);
@@ -245,6 +259,7 @@ public class MenuAppService : CrudAppService<Menu, MenuDto, Guid, MenuGetListInp
 
     public async Task PutRoleMenus(UpdateRoleMenuDto input)
     {
+        await CheckPolicyAsync(UpdatePolicyName);
         List<RoleMenu> roleMenus = new List<RoleMenu>();
         foreach (var menuId in input.MenuIds)
         {

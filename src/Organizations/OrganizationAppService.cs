@@ -113,16 +113,20 @@ public class OrganizationAppService : CrudAppService<Organization, OrganizationD
     {
         if(input.Pid == id)
             throw new BusinessException("机构上级不能为当前机构！");
-        var organization = await _repository.FirstOrDefaultAsync(_ => _.Id == id).ConfigureAwait(false);
-        // 如果上级机构改变
-        if (organization.Pid != input.Pid)
+        var organization = await _repository.GetAsync(id).ConfigureAwait(false);
+        // 如果上级机构或名称改变
+        if (organization.Pid != input.Pid || organization.Name != input.Name)
         {
+            var pidChanged = organization.Pid != input.Pid;
             var parent = await _repository.FirstOrDefaultAsync(_ => _.Id == input.Pid).ConfigureAwait(false);
             var orgs = await (await _repository.GetQueryableAsync().ConfigureAwait(false))
                 .Where(_ => _.CascadeId.Contains(organization.CascadeId) && _.Id != organization.Id)
                 .OrderBy(_ => _.CascadeId).ToListAsync().ConfigureAwait(false);
+            if (orgs.Any(_ => _.Id == input.Pid))
+                throw new BusinessException("机构上级不能为下级机构！");
             organization.Pid = input.Pid;
-            await ChangeOrganizationModel(organization, parent);
+            organization.Name = input.Name;
+            await ChangeOrganizationModel(organization, parent, pidChanged);
             // 修改下级机构
             foreach (var org in orgs)
             {
@@ -149,12 +153,13 @@ public class OrganizationAppService : CrudAppService<Organization, OrganizationD
     /// <returns></returns> 
     public async Task DeleteList(List<Guid> ids)
     {
+        await CheckPolicyAsync(DeletePolicyName);
         foreach(var id in ids)
         {
             var org = await _repository.GetAsync(id).ConfigureAwait(false);
             var parentOrg = await _repository.FirstOrDefaultAsync(_=>_.Id==org.Pid).ConfigureAwait(false);
             await _repository.DeleteAsync(_ => _.CascadeId.Contains(org.CascadeId)).ConfigureAwait(false);
-            if (parentOrg != null)
+            if (parentOrg != null && !await (await _repository.GetQueryableAsync().ConfigureAwait(false)).AnyAsync(_ => _.Pid == parentOrg.Id && !ids.Contains(_.Id)).ConfigureAwait(false))
                 parentOrg.Leaf = true;
         }
     }
@@ -207,10 +212,7 @@ public class OrganizationAppService : CrudAppService<Organization, OrganizationD
         var CascadeIds = (await _repository.GetListAsync(_ => userOrgs.Select(s => s.OrganizationId).Contains(_.Id), false).ConfigureAwait(false))
             .Select(q => q.CascadeId).ToList();
         // 显示用户所在的机构及下级机构
-        foreach (var cscade in CascadeIds)
-        {
-            query = query.Where(_ => _.CascadeId.Contains(cscade));
-        }
+        query = query.Where(_ => CascadeIds.Any(cscade => !string.IsNullOrEmpty(_.CascadeId) && _.CascadeId.Contains(cscade)));
         
         var items = new List<Organization>();
         // 增加机构TREESELCT的筛选功能

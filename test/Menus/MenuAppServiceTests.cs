@@ -3,6 +3,7 @@ using Sylavex.CommonService.Menus;
 using Sylavex.CommonService.Menus.Dtos;
 using Sylavex.CommonService.RoleMenus.Dtos;
 using Sylavex.CommonService.Roles;
+using Volo.Abp.Authorization;
 using Volo.Abp.Identity;
 using Xunit;
 
@@ -39,6 +40,8 @@ public class MenuAppServiceTests : CommonServiceTestBase
 
         await Service.DeleteList([users.Id]);
         Assert.Equal(2, (await Service.GetListAsync(new MenuGetListInput())).TotalCount);
+        await RevokeAsync("CommonService.Menu.Delete");
+        await Assert.ThrowsAsync<AbpAuthorizationException>(() => Service.DeleteList([system.Id]));
     }
 
     [Fact]
@@ -86,6 +89,15 @@ public class MenuAppServiceTests : CommonServiceTestBase
 
         await Service.UpdateAsync(home.Id, new CreateUpdateMenuDto { Name = "Start", Sort = 9, CategoryId = 1 });
         Assert.Equal(["System", "Start"], (await Service.GetRedisRoleMenus()).Items.Select(x => x.Name));
+
+        // Menus created or deleted after the tree was cached show in the next tree.
+        var help = await MenuAsync("Help", 0);
+        await Service.PutRoleMenus(new UpdateRoleMenuDto { RoleId = admin, MenuIds = [system.Id, home.Id, help.Id] });
+        Assert.Equal(["Help", "System", "Start"], (await Service.GetRedisRoleMenus()).Items.Select(x => x.Name));
+        await Service.DeleteAsync(help.Id);
+        Assert.Equal(["System", "Start"], (await Service.GetRoleMenus()).Items.Select(x => x.Name));
+        await RevokeAsync("CommonService.Menu.Update");
+        await Assert.ThrowsAsync<AbpAuthorizationException>(() => Service.PutRoleMenus(new UpdateRoleMenuDto { RoleId = admin, MenuIds = [] }));
     }
 
     [Fact]

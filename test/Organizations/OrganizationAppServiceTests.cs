@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Sylavex.CommonService.Organizations;
 using Sylavex.CommonService.Organizations.Dtos;
 using Volo.Abp;
+using Volo.Abp.Authorization;
 using Volo.Abp.Identity;
 using Xunit;
 
@@ -42,16 +43,26 @@ public class OrganizationAppServiceTests : CommonServiceTestBase
 
         await Assert.ThrowsAsync<BusinessException>(() =>
             Service.UpdateAsync(east.Id, new CreateUpdateOrganizationDto { Name = "East", Pid = east.Id }));
+        await Assert.ThrowsAsync<BusinessException>(() =>
+            Service.UpdateAsync(east.Id, new CreateUpdateOrganizationDto { Name = "East", Pid = street.Id }));
         await Service.UpdateAsync(east.Id, new CreateUpdateOrganizationDto { Name = "East", Pid = town.Id, Sort = 5, Enabled = true });
         var moved = await Service.GetAsync(street.Id);
         Assert.Equal((".0.0002.0001.0001.", "Town/East/Street"), (moved.CascadeId, moved.FullName));
         Assert.Equal(5, (await Service.GetAsync(east.Id)).Sort);
+        await Service.UpdateAsync(east.Id, new CreateUpdateOrganizationDto { Name = "Eastern", Pid = town.Id, Sort = 5, Enabled = true });
+        moved = await Service.GetAsync(street.Id);
+        Assert.Equal((".0.0002.0001.0001.", "Town/Eastern/Street"), (moved.CascadeId, moved.FullName));
 
+        var north = await OrgAsync("North", town.Id);
         await Service.DeleteList([east.Id]);
+        Assert.False((await Service.GetAsync(town.Id)).Leaf);
+        await Service.DeleteList([north.Id]);
         Assert.Equal(["City", "Town"], (await Service.GetListAllNodesAsync()).Items.Select(x => x.Name).Order());
         Assert.True((await Service.GetAsync(town.Id)).Leaf);
         await Service.DeleteAsync(city.Id);
         Assert.Equal("Town", Assert.Single((await Service.GetListAllNodesAsync()).Items).Name);
+        await RevokeAsync("CommonService.Organization.Delete");
+        await Assert.ThrowsAsync<AbpAuthorizationException>(() => Service.DeleteList([town.Id]));
     }
 
     [Fact]
@@ -61,7 +72,7 @@ public class OrganizationAppServiceTests : CommonServiceTestBase
         var east = await OrgAsync("East", city.Id, 2);
         await OrgAsync("West", city.Id, 1);
         await OrgAsync("Street", east.Id);
-        await OrgAsync("Town");
+        var town = await OrgAsync("Town");
         await LinkAsync(await AdminIdAsync(), east.Id);
 
         Assert.Equal(["Street", "East"], (await Service.GetListAsync(new OrganizationGetListInput())).Items.Select(x => x.Name));
@@ -78,5 +89,9 @@ public class OrganizationAppServiceTests : CommonServiceTestBase
 
         Assert.Equal(["East", "West"], (await Service.OrganizationTable(["East", "West", "Nowhere"])).Select(x => x.Name).Order());
         Assert.Empty(await Service.GetNoCascadeIdName());
+
+        // A user in two branches sees both.
+        await LinkAsync(await AdminIdAsync(), town.Id);
+        Assert.Equal(["Town"], (await Service.GetListByFilter(null, null)).Items.Select(x => x.Name));
     }
 }
