@@ -34,36 +34,36 @@ namespace Sylavex.CommonService.ModelProps
                 var queryable = await _modelPropRepository.GetQueryableAsync().ConfigureAwait(false);
                 // Only visible rows are kept, ordered by VTNum; property names go out in camel
                 // case so keys match the front end's JSON field names.
-                var menuList = queryable
-                .Where(ledger => ledger.ModelType == modelType && ledger.VTFlagShow)
-                .OrderBy(ledger => ledger.VTNum)
-                .Select(ledger => new { title = ledger.PropLabel, key = ledger.PropName.ToCamelCase(false, false), align = ledger.VTAlign, sorable = ledger.VTSorable, width = ledger.VTWidth })
+                var headerList = queryable
+                .Where(prop => prop.ModelType == modelType && prop.VTFlagShow)
+                .OrderBy(prop => prop.VTNum)
+                .Select(prop => new { title = prop.PropLabel, key = prop.PropName.ToCamelCase(false, false), align = prop.VTAlign, sorable = prop.VTSorable, width = prop.VTWidth })
                 .ToList();
 
                 // This element has the same members in the same order as the projection, so it
                 // shares the anonymous type and can be added to the list.
-                menuList.Add(new { title = "操作", key = "actions", align = "center", sorable = false, width = "" });
+                headerList.Add(new { title = "操作", key = "actions", align = "center", sorable = false, width = "" });
 
                 //引用System.Text.Json和System.Text.Encodings.Web：
                 var options = new JsonSerializerOptions();
                 options.Encoder = JavaScriptEncoder.Create(UnicodeRanges.All);
-                return JsonSerializer.Serialize(menuList, options);
+                return JsonSerializer.Serialize(headerList, options);
             }
             else
             {
                 var queryable = await _modelPropRepository.GetQueryableAsync().ConfigureAwait(false);
-                var menuList = queryable
-                .Where(ledger => ledger.ModelType == modelType && ledger.VTFlagShow)
-                .OrderBy(ledger => ledger.VTNum)
-                .Select(ledger => new { text = ledger.PropLabel, value = ledger.PropName.ToCamelCase(false, false), align = ledger.VTAlign, sorable = ledger.VTSorable, width = ledger.VTWidth })
+                var headerList = queryable
+                .Where(prop => prop.ModelType == modelType && prop.VTFlagShow)
+                .OrderBy(prop => prop.VTNum)
+                .Select(prop => new { text = prop.PropLabel, value = prop.PropName.ToCamelCase(false, false), align = prop.VTAlign, sorable = prop.VTSorable, width = prop.VTWidth })
                 .ToList();
 
-                menuList.Add(new { text = "操作", value = "actions", align = "center", sorable = false, width = "" });
+                headerList.Add(new { text = "操作", value = "actions", align = "center", sorable = false, width = "" });
 
                 //引用System.Text.Json和System.Text.Encodings.Web：
                 var options = new JsonSerializerOptions();
                 options.Encoder = JavaScriptEncoder.Create(UnicodeRanges.All);
-                return JsonSerializer.Serialize(menuList, options);
+                return JsonSerializer.Serialize(headerList, options);
             }
 
         }
@@ -74,7 +74,7 @@ namespace Sylavex.CommonService.ModelProps
             // The list comes from the cache under "ModelPropList" and is only loaded through
             // GetModelPropsCache when that entry is missing; the module and model filter is
             // applied below.
-            var PropList = await _modelPropCache.GetOrAddAsync("ModelPropList", async () =>
+            var propList = await _modelPropCache.GetOrAddAsync("ModelPropList", async () =>
             {
                 return await GetModelPropsCache(moduleName, modelName);
             }).ConfigureAwait(false);
@@ -83,28 +83,27 @@ namespace Sylavex.CommonService.ModelProps
 
             // ModelType is matched as "module.model", so "Water" and "Station" select rows stored
             // as "Water.Station".
-            foreach (var ledger in PropList
+            foreach (var prop in propList
             .Where(x => x.ModelType == moduleName + "." + modelName && x.VTFlagShow)
             .OrderBy(x => x.VTNum))
 
             {
-                Header headerItem;
-                headerItem = new Header { title = ledger.PropLabel, key = ledger.PropName.ToCamelCase(false, false) };
+                var headerItem = new Header { title = prop.PropLabel, key = prop.PropName.ToCamelCase(false, false) };
                 // Only bool, DateTime, DateTime? and double/float get a column type; every other
                 // property type leaves type unset.
-                if (ledger.PropType == "bool") headerItem.type = "boolean";
-                else if (ledger.PropType == "DateTime" || ledger.PropType == "DateTime?") headerItem.type = "date";
-                else if (ledger.PropType == "double" || ledger.PropType == "float") headerItem.type = "number";
+                if (prop.PropType == "bool") headerItem.type = "boolean";
+                else if (prop.PropType == "DateTime" || prop.PropType == "DateTime?") headerItem.type = "date";
+                else if (prop.PropType == "double" || prop.PropType == "float") headerItem.type = "number";
                 // sorable is set only when the property allows sorting, so other columns keep the
                 // Header default.
-                if (ledger.VTSorable) headerItem.sorable = true;
+                if (prop.VTSorable) headerItem.sorable = true;
                 headerList.Add(headerItem);
             }
 
             // The actions column always comes last, after every stored column, even when no
             // property matches.
-            var headerItem1 = new Header { title = "操作", key = "actions" };
-            headerList.Add(headerItem1);
+            var actionsHeader = new Header { title = "操作", key = "actions" };
+            headerList.Add(actionsHeader);
 
             //引用System.Text.Json和System.Text.Encodings.Web：
             var options = new JsonSerializerOptions();

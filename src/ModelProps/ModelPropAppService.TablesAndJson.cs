@@ -18,11 +18,11 @@ namespace Sylavex.CommonService.ModelProps
 
         public async Task<PagedResultDto<ModelPropTableDto>> GetListTableAsync(GetInputDto input)
         {
-            var p = await GetListAsync(input);
+            var result = await GetListAsync(input);
             // The cast to List assumes GetListAsync fills Items with a List; any other
             // IReadOnlyList implementation makes this cast throw at runtime.
-            var s = ObjectMapper.Map<List<ModelPropDto>, List<ModelPropTableDto>>((List<ModelPropDto>)p.Items);
-            return new PagedResultDto<ModelPropTableDto>(p.TotalCount, s);
+            var tableDtos = ObjectMapper.Map<List<ModelPropDto>, List<ModelPropTableDto>>((List<ModelPropDto>)result.Items);
+            return new PagedResultDto<ModelPropTableDto>(result.TotalCount, tableDtos);
         }
         
         /// <summary>
@@ -45,10 +45,10 @@ namespace Sylavex.CommonService.ModelProps
                 MaxResultCount = 10000
             };
 
-            var p = await GetListAsync(input);
-            var s = ObjectMapper.Map<List<ModelPropDto>, List<ModelPropTableJavaDto>>((List<ModelPropDto>)p.Items);
+            var result = await GetListAsync(input);
+            var tableDtos = ObjectMapper.Map<List<ModelPropDto>, List<ModelPropTableJavaDto>>((List<ModelPropDto>)result.Items);
 
-            return new PagedResultDto<ModelPropTableJavaDto>(p.TotalCount, s);
+            return new PagedResultDto<ModelPropTableJavaDto>(result.TotalCount, tableDtos);
         }
 
         //根据视图，获取业务模型，并换型为json字符串
@@ -56,18 +56,16 @@ namespace Sylavex.CommonService.ModelProps
         {
             // Rows are sorted by VFormNum in memory after loading, so callers get fields in form
             // order; an unknown module or model yields "[]".
-            var p = (await _repository.GetListAsync(x => x.ModuleName == moduleName && x.ModelName == modelName)).OrderBy(x=>x.VFormNum).ToList();
-            var result = ObjectMapper.Map<List<ModelProp>, List<ModelPropDto>>(p);
-            var json = JsonSerializer.Serialize(result);
-            return json;
+            var props = (await _repository.GetListAsync(x => x.ModuleName == moduleName && x.ModelName == modelName)).OrderBy(x=>x.VFormNum).ToList();
+            var result = ObjectMapper.Map<List<ModelProp>, List<ModelPropDto>>(props);
+            return JsonSerializer.Serialize(result);
         }
 
         //根据模型类型，获取业务模型
         public async Task<IEnumerable<ModelPropDto>> GetModelPropsJsonListNew(int modelType)
         {
-            var p = (await _repository.GetListAsync(x => x.ModelType == modelType)).OrderBy(x => x.VFormNum).ToList();
-            var result = ObjectMapper.Map<List<ModelProp>, List<ModelPropDto>>(p);
-            return result;
+            var props = (await _repository.GetListAsync(x => x.ModelType == modelType)).OrderBy(x => x.VFormNum).ToList();
+            return ObjectMapper.Map<List<ModelProp>, List<ModelPropDto>>(props);
            
         }
         }

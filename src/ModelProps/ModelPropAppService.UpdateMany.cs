@@ -1,4 +1,3 @@
-using AutoMapper.Internal.Mappers;
 using Microsoft.AspNetCore.Authorization;
 using Sylavex.CommonService.ModelProps.Dtos;
 using System.Text.Json;
@@ -17,7 +16,7 @@ public partial class ModelPropAppService : CrudAppService<ModelProp, ModelPropDt
 {
     public async Task<PagedResultDto<ModelPropDto>> UpdateManyAsync(List<ModelPropDto> input, string? changePropsString)
     {
-        var dtos = new List<ModelProp>();
+        var entities = new List<ModelProp>();
         var queryable = await Repository.GetQueryableAsync();
         if (changePropsString != null)
         {
@@ -33,7 +32,7 @@ public partial class ModelPropAppService : CrudAppService<ModelProp, ModelPropDt
                     var modelPropType = ent.GetType();
                     // 获取 ModelPropDto 的类型
                     var modelPropDtoType = dto.GetType();
-                    dtos.Add(ent);
+                    entities.Add(ent);
                     foreach (var changeProp in changeProps)
                     {
                         // 获取 ModelProp 中对应的属性
@@ -65,25 +64,24 @@ public partial class ModelPropAppService : CrudAppService<ModelProp, ModelPropDt
                 if (ent != null)
                 {
                     ObjectMapper.Map(dto, ent);
-                    dtos.Add(ent);
+                    entities.Add(ent);
                 }
 
 
             }
         }
 
-        await Repository.UpdateManyAsync(dtos);
+        await Repository.UpdateManyAsync(entities);
 
 
-        var dtos2 = ObjectMapper.Map<List<ModelProp>, List<ModelPropDto>>(dtos);
+        var itemDtos = ObjectMapper.Map<List<ModelProp>, List<ModelPropDto>>(entities);
         await _modelPropCache.RemoveAsync("ModelPropList");
-        var result = new PagedResultDto<ModelPropDto>(dtos2.Count(), dtos2);
-        return result;
+        return new PagedResultDto<ModelPropDto>(itemDtos.Count(), itemDtos);
     }
 
     public async Task<bool> UpdateManyAsync(IEnumerable<ModelPropDto> dtos)
     {
-        var dtos2 = new List<ModelProp>();
+        var entities = new List<ModelProp>();
         var queryable = await Repository.GetQueryableAsync();
         foreach (var dto in dtos)
         {
@@ -93,10 +91,10 @@ public partial class ModelPropAppService : CrudAppService<ModelProp, ModelPropDt
             {
 
                 ObjectMapper.Map(dto, ent);
-                dtos2.Add(ent);
+                entities.Add(ent);
             }
         }
-        await Repository.UpdateManyAsync(dtos2);
+        await Repository.UpdateManyAsync(entities);
         await _modelPropCache.RemoveAsync("ModelPropList");
 
         return true;

@@ -27,17 +27,17 @@ namespace Sylavex.CommonService.ModelProps
 
             List<CreateUpdateModelPropDto> items = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateModelPropDto>().ToList();
 
-            List<CreateUpdateModelPropDto> ModelList = new List<CreateUpdateModelPropDto>();
+            List<CreateUpdateModelPropDto> propList = new List<CreateUpdateModelPropDto>();
 
             foreach (var item in items)
             {
-                if (ModelList.Where(x => x.ModuleName == item.ModuleName && x.ModelName == item.ModelName && x.PropName == item.PropName).Count() == 0)
-                    ModelList.Add(item);
+                if (propList.Where(x => x.ModuleName == item.ModuleName && x.ModelName == item.ModelName && x.PropName == item.PropName).Count() == 0)
+                    propList.Add(item);
             }
 
-            var dbModels = (await _repository.GetQueryableAsync()).ToList();
+            var storedProps = (await _repository.GetQueryableAsync()).ToList();
 
-            foreach (var item in ModelList)
+            foreach (var item in propList)
             {
                 var model = await _modelRepository.FirstOrDefaultAsync(x => x.ModuleName == item.ModuleName && x.ModelName == item.ModelName);
 
@@ -45,9 +45,9 @@ namespace Sylavex.CommonService.ModelProps
                 {
                     item.ModelType = model.ModelType;
 
-                    var model1 = dbModels.Where(x => x.ModuleName == item.ModuleName && x.ModelName == item.ModelName && x.PropName == item.PropName).FirstOrDefault();
+                    var storedProp = storedProps.Where(x => x.ModuleName == item.ModuleName && x.ModelName == item.ModelName && x.PropName == item.PropName).FirstOrDefault();
 
-                    if (model1 == null)
+                    if (storedProp == null)
                     {
                         await CreateAsync(item);
                     }
@@ -55,7 +55,7 @@ namespace Sylavex.CommonService.ModelProps
             }
 
 
-            var list = ObjectMapper.Map<List<CreateUpdateModelPropDto>, List<ModelPropDto>>(ModelList);
+            var list = ObjectMapper.Map<List<CreateUpdateModelPropDto>, List<ModelPropDto>>(propList);
 
             return new PagedResultDto<ModelPropDto>(list.Count(), list);
         }
@@ -75,11 +75,11 @@ namespace Sylavex.CommonService.ModelProps
         public async Task<PagedResultDto<ModelPropDto>> UpdateByModifyAsync(List<ModelPropDto> input, string changePropsString)
         {
 
-            var dbItems = (await _repository.GetQueryableAsync()).WhereIf(true, x => input.Select(t => t.ModuleName).Contains(x.ModuleName)
+            var dbItems = (await _repository.GetQueryableAsync()).Where(x => input.Select(t => t.ModuleName).Contains(x.ModuleName)
                                                          && input.Select(t => t.ModelName).Contains(x.ModelName)
                                                          && input.Select(t => t.PropName).Contains(x.PropName)).ToList();
 
-            var ConstantsModule = typeof(Sylavex.CommonService.ModelProps.Constant.ModelPropConsts);
+            var constantsType = typeof(Sylavex.CommonService.ModelProps.Constant.ModelPropConsts);
 
             var changePropList = changePropsString.Split(',');
 
@@ -87,26 +87,26 @@ namespace Sylavex.CommonService.ModelProps
             {
                 var existItem = input.Where(x => x.ModuleName == item.ModuleName && x.ModelName == item.ModelName && x.ModelType == item.ModelType && x.PropName == item.PropName).FirstOrDefault();
 
-                var type = (typeof(ModelPropDto));
-                var type1 = (typeof(ModelProp));
+                var dtoType = typeof(ModelPropDto);
+                var entityType = typeof(ModelProp);
 
 
                 if (existItem != null)
                 {
-                    object ob = Activator.CreateInstance(ConstantsModule);
+                    object constants = Activator.CreateInstance(constantsType);
 
 
-                    var fs = type.GetProperties();
-                    var fs1 = type1.GetProperties();
-                    for (int i = 0; i < fs.Length; i++)
+                    var dtoProperties = dtoType.GetProperties();
+                    var entityProperties = entityType.GetProperties();
+                    for (int i = 0; i < dtoProperties.Length; i++)
                     {
-                        if (changePropList.Contains(fs[i].Name))
+                        if (changePropList.Contains(dtoProperties[i].Name))
                         {
-                            var bpropConst = (string)ob.GetType().GetField(fs[i].Name).GetValue(ob);
+                            var entityPropName = (string)constants.GetType().GetField(dtoProperties[i].Name).GetValue(constants);
 
-                            var p = fs1.FirstOrDefault(x => x.Name == bpropConst);
+                            var entityProperty = entityProperties.FirstOrDefault(x => x.Name == entityPropName);
 
-                            p.SetValue(item, fs[i].GetValue(existItem));
+                            entityProperty.SetValue(item, dtoProperties[i].GetValue(existItem));
                         }
 
                     }

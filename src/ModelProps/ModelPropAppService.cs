@@ -30,10 +30,10 @@ public partial class ModelPropAppService
     /// </summary>
     public async Task<bool> GetGenerateAngularMaterialTableCodeAsync(int modelType)
     {
-        var query = await GetModelPropListByModelTypeAsync(modelType);
+        var allProps = await GetModelPropListByModelTypeAsync(modelType);
         // Only properties with a positive table order and the show flag set become columns, and
         // they are emitted in VTNum order.
-        var modelPropList = query.Where(x => x.VTNum > 0 & x.VTFlagShow).OrderBy(x => x.VTNum).ToList();
+        var modelPropList = allProps.Where(x => x.VTNum > 0 & x.VTFlagShow).OrderBy(x => x.VTNum).ToList();
 
         string tableHeader = "columns: string[] = [";
         foreach (var modelProp in modelPropList)
@@ -282,11 +282,11 @@ public partial class ModelPropAppService
     /// </summary>
     public async Task<bool> GetGenerateAngularMaterialFormCodeAsync(int modelType)
     {
-        var query = await GetModelPropListByModelTypeAsync(modelType);
+        var allProps = await GetModelPropListByModelTypeAsync(modelType);
         // The form uses its own order and show flag, independent of the table settings, so a
         // property can appear in one and not the other.
-        var modelPropList = query.Where(x => x.VFormNum > 0 & x.VFFlagShow).OrderBy(x => x.VFormNum).ToList();
-        string modelName = query.First().ModelName;
+        var modelPropList = allProps.Where(x => x.VFormNum > 0 & x.VFFlagShow).OrderBy(x => x.VFormNum).ToList();
+        string modelName = allProps.First().ModelName;
 
         Dictionary<int, string> typeDict = new() { { 1, "v-text-field" }, { 2, "v-select" }, { 3, "v-check" }, { 4, "v-date-picker" } };
         System.Text.StringBuilder sb = new();
