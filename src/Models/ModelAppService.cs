@@ -10,6 +10,7 @@ using System.Reflection;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using SylavexClassLibrary = Sylavex.ClassLibrary.SylavexClassLibrary;
 
 using System.Text.Json;
@@ -18,7 +19,7 @@ using LambdaExpressionBuilder = Sylavex.ClassLibrary.LambdaExpressionBuilder;
 namespace Sylavex.CommonService.Models
 {
     [Authorize("CommonService.Model")]
-    public class ModelAppService : CrudAppService<Model, Sylavex.CommonService.Models.Dtos.ModelDto, Guid, GetInputDto, Sylavex.CommonService.Models.Dtos.CreateUpdateModelDto, Sylavex.CommonService.Models.Dtos.CreateUpdateModelDto>,
+    public class ModelAppService : CrudAppService<Model, ModelDto, Guid, GetInputDto, CreateUpdateModelDto, CreateUpdateModelDto>,
         IModelAppService
     {
         private readonly IModelRepository _repository;
@@ -35,7 +36,7 @@ namespace Sylavex.CommonService.Models
             _repository = repository;
         }
 
-        public override async Task<PagedResultDto<Sylavex.CommonService.Models.Dtos.ModelDto>> GetListAsync(GetInputDto input)
+        public override async Task<PagedResultDto<ModelDto>> GetListAsync(GetInputDto input)
         {
             var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
             // input.Filter 自定义搜索
@@ -52,8 +53,8 @@ namespace Sylavex.CommonService.Models
             }
             var totalCount = query.Count();
             var items = query.Skip(input.SkipCount).Take(input.MaxResultCount).ToList();
-            var itemDtos = ObjectMapper.Map<List<Model>, List<Sylavex.CommonService.Models.Dtos.ModelDto>>(items);
-            return new PagedResultDto<Sylavex.CommonService.Models.Dtos.ModelDto>(totalCount, itemDtos);
+            var itemDtos = ObjectMapper.Map<List<Model>, List<ModelDto>>(items);
+            return new PagedResultDto<ModelDto>(totalCount, itemDtos);
         }
         private class ModelSelectTypesDto
         {
@@ -62,13 +63,13 @@ namespace Sylavex.CommonService.Models
         }
         public class PutListDto
         {
-            public List<Sylavex.CommonService.Models.Dtos.ModelDto> Dtos { get; set; }
+            public List<ModelDto> Dtos { get; set; }
             public List<string> Props { get; set; }
         }
-        public async Task<PagedResultDto<Sylavex.CommonService.Models.Dtos.ModelTableDto>> GetListTableAsync(GetInputDto input)
+        public async Task<PagedResultDto<ModelTableDto>> GetListTableAsync(GetInputDto input)
         {
             var result = await GetListAsync(input).ConfigureAwait(false);
-            var itemDtos = ObjectMapper.Map<List<Sylavex.CommonService.Models.Dtos.ModelDto>, List<Sylavex.CommonService.Models.Dtos.ModelTableDto>>((List<Sylavex.CommonService.Models.Dtos.ModelDto>)result.Items);
+            var itemDtos = ObjectMapper.Map<List<ModelDto>, List<ModelTableDto>>((List<ModelDto>)result.Items);
             return new PagedResultDto<ModelTableDto>(result.TotalCount, itemDtos);
         }
         private static IQueryable<Model> FilterByInputFilter(IQueryable<Model> query, string inputFilter)
@@ -77,25 +78,25 @@ namespace Sylavex.CommonService.Models
                 return query;
 
             // 自定义筛选
-            string[] propertys = new string[]{
+            string[] properties = new string[]{
                 "Id",
                 "ModelLabel",
                 "ModuleName",
                 "ModelName",
             };
-            Expression<Func<Model, bool>> filter = LambdaExpressionBuilder.GetCommonFilterExpression<Model>(propertys, inputFilter);
+            Expression<Func<Model, bool>> filter = LambdaExpressionBuilder.GetCommonFilterExpression<Model>(properties, inputFilter);
             query = query.Where(filter);
 
             return query;
         }
-        public async Task<PagedResultDto<Sylavex.CommonService.Models.Dtos.ModelDto>> PostList(List<Sylavex.CommonService.Models.Dtos.CreateUpdateModelDto> input)
+        public async Task<PagedResultDto<ModelDto>> PostList(List<CreateUpdateModelDto> input)
         {
-            var items = ObjectMapper.Map<List<Sylavex.CommonService.Models.Dtos.CreateUpdateModelDto>, List<Model>>(input);
+            var items = ObjectMapper.Map<List<CreateUpdateModelDto>, List<Model>>(input);
             await _repository.InsertManyAsync(items).ConfigureAwait(false);
-            var itemDtos = ObjectMapper.Map<List<Model>, List<Sylavex.CommonService.Models.Dtos.ModelDto>>(items);
-            return new PagedResultDto<Sylavex.CommonService.Models.Dtos.ModelDto>(itemDtos.Count(), itemDtos);
+            var itemDtos = ObjectMapper.Map<List<Model>, List<ModelDto>>(items);
+            return new PagedResultDto<ModelDto>(itemDtos.Count(), itemDtos);
         }
-        public async Task<PagedResultDto<Sylavex.CommonService.Models.Dtos.ModelDto>> PutList(PutListDto input)
+        public async Task<PagedResultDto<ModelDto>> PutList(PutListDto input)
         {
             var changeProps = input.Props;
             var dtos = input.Dtos;
@@ -104,8 +105,8 @@ namespace Sylavex.CommonService.Models
             if (changeProps != null)
             {
                 Type type = typeof(Model);
-                Type dtotype = typeof(Sylavex.CommonService.Models.Dtos.ModelDto);
-                Type updatetype = typeof(Sylavex.CommonService.Models.Dtos.CreateUpdateModelDto);
+                Type dtotype = typeof(ModelDto);
+                Type updatetype = typeof(CreateUpdateModelDto);
                 foreach (var item in dtos)
                 {
                     var select = query.FirstOrDefault(x => x.Id == item.Id);
@@ -139,53 +140,53 @@ namespace Sylavex.CommonService.Models
                 }
             }
             await _repository.UpdateManyAsync(changeList).ConfigureAwait(false);
-            var itemDtos = ObjectMapper.Map<List<Model>, List<Sylavex.CommonService.Models.Dtos.ModelDto>>(changeList);
-            return new PagedResultDto<Sylavex.CommonService.Models.Dtos.ModelDto>(itemDtos.Count(), itemDtos);
+            var itemDtos = ObjectMapper.Map<List<Model>, List<ModelDto>>(changeList);
+            return new PagedResultDto<ModelDto>(itemDtos.Count(), itemDtos);
         }
-        public async Task<bool> DeleteList(List<Sylavex.CommonService.Models.Dtos.ModelDto> input)
+        public async Task<bool> DeleteList(List<ModelDto> input)
         {
-            var items = ObjectMapper.Map<List<Sylavex.CommonService.Models.Dtos.ModelDto>, List<Model>>(input);
+            var items = ObjectMapper.Map<List<ModelDto>, List<Model>>(input);
             await _repository.DeleteManyAsync(items).ConfigureAwait(false);
             return true;
         }
-        public async Task<PagedResultDto<Sylavex.CommonService.Models.Dtos.ModelDto>> ImportDataFromUploadTxt(Microsoft.AspNetCore.Http.IFormFile input)
+        public async Task<PagedResultDto<ModelDto>> ImportDataFromUploadTxt(IFormFile input)
         {
             string moduleName = "CommonService";
             string modelName = "Model";
-            var list = ((List<object>)SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName)).OfType<Sylavex.CommonService.Models.Dtos.CreateUpdateModelDto>().ToList();
+            var list = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateModelDto>().ToList();
 
-            List<Sylavex.CommonService.Models.Dtos.CreateUpdateModelDto> items = new List<Sylavex.CommonService.Models.Dtos.CreateUpdateModelDto>();
+            List<CreateUpdateModelDto> items = new List<CreateUpdateModelDto>();
             foreach (var item in list)
             {
-                var result = items.Where(x => x.ModuleName == item.ModuleName && x.ModelName == item.ModelName);
-                if (result.Count() == 0)
+                var found = items.Where(x => x.ModuleName == item.ModuleName && x.ModelName == item.ModelName);
+                if (found.Count() == 0)
                     items.Add(item);
             }
 
 
-            var repos = (await _repository.GetQueryableAsync().ConfigureAwait(false)).ToList();
+            var storedModels = (await _repository.GetQueryableAsync().ConfigureAwait(false)).ToList();
             foreach (var item in items)
             {
-                Model result = repos.Where(x => x.ModuleName == item.ModuleName && x.ModelName == item.ModelName).FirstOrDefault();
-                if (result == null)
+                Model storedModel = storedModels.Where(x => x.ModuleName == item.ModuleName && x.ModelName == item.ModelName).FirstOrDefault();
+                if (storedModel == null)
                 {
                     await CreateAsync(item).ConfigureAwait(false);
                 }
                 else
                 {
-                    result.ModelLabel = item.ModelLabel;
-                    await _repository.UpdateAsync(result).ConfigureAwait(false);
+                    storedModel.ModelLabel = item.ModelLabel;
+                    await _repository.UpdateAsync(storedModel).ConfigureAwait(false);
                 }
             }
 
-            var itemDtos = ObjectMapper.Map<List<Sylavex.CommonService.Models.Dtos.CreateUpdateModelDto>, List<Sylavex.CommonService.Models.Dtos.ModelDto>>(items);
-            return new PagedResultDto<Sylavex.CommonService.Models.Dtos.ModelDto>(itemDtos.Count(), itemDtos);
+            var itemDtos = ObjectMapper.Map<List<CreateUpdateModelDto>, List<ModelDto>>(items);
+            return new PagedResultDto<ModelDto>(itemDtos.Count(), itemDtos);
         }
 
-        public async Task<List<Sylavex.CommonService.Models.Dtos.ModelDto>> getListByModuleName(string moduleName)
+        public async Task<List<ModelDto>> getListByModuleName(string moduleName)
         {
-            var repo = (await _repository.GetQueryableAsync().ConfigureAwait(false)).Where(x => x.ModuleName == moduleName).ToList();
-            return ObjectMapper.Map<List<Model>, List<Sylavex.CommonService.Models.Dtos.ModelDto>>(repo);
+            var items = (await _repository.GetQueryableAsync().ConfigureAwait(false)).Where(x => x.ModuleName == moduleName).ToList();
+            return ObjectMapper.Map<List<Model>, List<ModelDto>>(items);
         }
     }
 }
