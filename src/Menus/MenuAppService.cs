@@ -154,16 +154,16 @@ public class MenuAppService : CrudAppService<Menu, MenuDto, Guid, MenuGetListInp
         string moduleName = "CommonService";
         string modelName = "Menu";
 
-        List<CreateUpdateMenuDto> importList = ((List<object>)SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName)).OfType<CreateUpdateMenuDto>().ToList();
-        var item = ObjectMapper.Map<List<CreateUpdateMenuDto>, List<Menu>>(importList);
+        List<CreateUpdateMenuDto> importList = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateMenuDto>().ToList();
+        var items = ObjectMapper.Map<List<CreateUpdateMenuDto>, List<Menu>>(importList);
         //判断如果是需要调试数据，不导入数据库
         bool flagDebugImport = false;
         if (flagDebugImport)
         {
-            await _menuRepository.InsertManyAsync(item);
+            await _menuRepository.InsertManyAsync(items);
         }
 
-        var itemDtos = ObjectMapper.Map<List<Menu>, List<MenuDto>>(item);
+        var itemDtos = ObjectMapper.Map<List<Menu>, List<MenuDto>>(items);
         return new PagedResultDto<MenuDto>(importList.Count(), itemDtos);
     }
 
@@ -223,8 +223,8 @@ public class MenuAppService : CrudAppService<Menu, MenuDto, Guid, MenuGetListInp
         bool flagInitRoleMenu = false;
         if (flagInitRoleMenu)
         {
-            var dbSet1 = await RoleRepository.GetDbSetAsync();
-            var adminRole = dbSet1.FirstOrDefault();
+            var roleDbSet = await RoleRepository.GetDbSetAsync();
+            var adminRole = roleDbSet.FirstOrDefault();
 
             var menus = await _menuRepository.GetListAsync();
             List<RoleMenu> roleMenuList = new List<RoleMenu>();
@@ -291,8 +291,8 @@ public class MenuAppService : CrudAppService<Menu, MenuDto, Guid, MenuGetListInp
 
     public async Task<ListResultDto<RoleMenusDto>> GetRoleMenus()
     {
-        var dbSet1 = await RoleRepository.GetDbSetAsync();
-        var roles = ObjectMapper.Map<List<Volo.Abp.Identity.IdentityRole>, List<RoleCacheDto>>(dbSet1.ToList());
+        var roleDbSet = await RoleRepository.GetDbSetAsync();
+        var roles = ObjectMapper.Map<List<IdentityRole>, List<RoleCacheDto>>(roleDbSet.ToList());
 
         var roleIds = roles.Where(q => CurrentUser.Roles.Contains(q.Name)).Select(q => q.Id);
 
@@ -305,8 +305,8 @@ public class MenuAppService : CrudAppService<Menu, MenuDto, Guid, MenuGetListInp
 
         var menuList = await _menuCache.GetOrAddAsync("MenuCacheDtoList", async () =>
         {
-            var dbSet = await _menuRepository.GetListAsync();
-            return ObjectMapper.Map<List<Menu>, List<MenuCacheDto>>(dbSet);
+            var allMenus = await _menuRepository.GetListAsync();
+            return ObjectMapper.Map<List<Menu>, List<MenuCacheDto>>(allMenus);
         }).ConfigureAwait(false);
         var menus = menuList.Where(q => q.CategoryId == 1 && roleMenus.Contains(q.Id)).ToList();
         var root = menus.Where(q => q.Pid == null).OrderBy(q => q.Sort).ToList();
@@ -318,8 +318,8 @@ public class MenuAppService : CrudAppService<Menu, MenuDto, Guid, MenuGetListInp
     {
         var roleList = await _roleCache.GetOrAddAsync("RoleCacheDtoList", async () =>
         {
-            var dbSet1 = await RoleRepository.GetDbSetAsync();
-            return ObjectMapper.Map<List<Volo.Abp.Identity.IdentityRole>, List<RoleCacheDto>>(dbSet1.ToList());
+            var roleDbSet = await RoleRepository.GetDbSetAsync();
+            return ObjectMapper.Map<List<IdentityRole>, List<RoleCacheDto>>(roleDbSet.ToList());
         }).ConfigureAwait(false);
 
         var roleIds = roleList.Where(q => CurrentUser.Roles.Contains(q.Name)).Select(q => q.Id);
@@ -333,8 +333,8 @@ public class MenuAppService : CrudAppService<Menu, MenuDto, Guid, MenuGetListInp
 
         var menuList = await _menuCache.GetOrAddAsync("MenuCacheDtoList", async () =>
         {
-            var dbSet = await _menuRepository.GetListAsync();
-            return ObjectMapper.Map<List<Menu>, List<MenuCacheDto>>(dbSet);
+            var allMenus = await _menuRepository.GetListAsync();
+            return ObjectMapper.Map<List<Menu>, List<MenuCacheDto>>(allMenus);
         }).ConfigureAwait(false);
         var menus = menuList.Where(q => q.CategoryId == 1 && roleMenus.Contains(q.Id)).ToList();
         var root = menus.Where(q => q.Pid == null).OrderBy(q => q.Sort).ToList();
@@ -372,10 +372,9 @@ public class MenuAppService : CrudAppService<Menu, MenuDto, Guid, MenuGetListInp
 
     public async Task<ListResultDto<Guid>> GetRoleMenuIds(Guid id)
     {
-        var list = await _roleMenuRepository.GetListAsync(_ => _.RoleId == id);
-        var menuIds = list;
+        var roleMenus = await _roleMenuRepository.GetListAsync(_ => _.RoleId == id);
 
-        var menus = await _menuRepository.GetListAsync(_ => menuIds.Select(m => m.MenuId).Contains(_.Id));
+        var menus = await _menuRepository.GetListAsync(_ => roleMenus.Select(m => m.MenuId).Contains(_.Id));
         return new ListResultDto<Guid>(menus.Select(q => q.Id).ToList());
     }
 
@@ -409,8 +408,8 @@ public class MenuAppService : CrudAppService<Menu, MenuDto, Guid, MenuGetListInp
 
     public async Task<UserMenuPermissionsDto> GetUserMenuPermission()
     {
-        var dbSet1 = await RoleRepository.GetDbSetAsync();
-        var roles = dbSet1.ToList();
+        var roleDbSet = await RoleRepository.GetDbSetAsync();
+        var roles = roleDbSet.ToList();
         var roleIds = roles.Where(q => CurrentUser.Roles.Contains(q.Name)).Select(q => q.Id);
 
         var roleMenus = await (await _roleMenuRepository.GetQueryableAsync()).Where(q => roleIds.Contains(q.RoleId)).Select(q => q.MenuId)
