@@ -35,7 +35,7 @@ public class OrgNewUserAndOrgHandler :IDistributedEventHandler<EntityCreatedEto<
     {
       Name = eventData.Entity.OrganizationNameShort,
       Pid = eventData.Entity.UpperOrganizationID,
-      CategoryId = (short)3,
+      CategoryId = 3,
       Enabled = true,
     };
     // Any failure is logged to the console and rethrown, so the bus sees the event as failed.

@@ -50,8 +50,8 @@ public class OrganizationAppService : CrudAppService<Organization, OrganizationD
         var query = await base.CreateFilteredQueryAsync(input).ConfigureAwait(false);
         // 增加所属机构的筛选
         if (input.CategoryId != null)
-            query = query.WhereIf(input.CategoryId.HasValue, x => (int?)x.CategoryId == input.CategoryId);
-        query = query.WhereIf(input.Pid.HasValue,x=>(Guid?)x.Pid == input.Pid);
+            query = query.WhereIf(input.CategoryId.HasValue, x => x.CategoryId == input.CategoryId);
+        query = query.WhereIf(input.Pid.HasValue,x=>x.Pid == input.Pid);
         query = query.WhereIf(!input.Name.IsNullOrWhiteSpace(), x => x.Name.Contains(input.Name));
         query = query.WhereIf(!input.FullName.IsNullOrWhiteSpace(), x => x.FullName.Contains(input.FullName));
         query = query.WhereIf(!input.CascadeId.IsNullOrWhiteSpace(), x => x.CascadeId.Contains(input.CascadeId));
@@ -106,8 +106,7 @@ public class OrganizationAppService : CrudAppService<Organization, OrganizationD
         // 建立机构之间的关系
         await ChangeOrganizationModel(item, parent);
         // 切换模型
-        var dto = ObjectMapper.Map<Organization, OrganizationDto>(item);
-        return dto;
+        return ObjectMapper.Map<Organization, OrganizationDto>(item);
     }
     public override async Task<OrganizationDto> UpdateAsync(Guid id, CreateUpdateOrganizationDto input)
     {
@@ -144,7 +143,7 @@ public class OrganizationAppService : CrudAppService<Organization, OrganizationD
         organization.Name = input.Name;
         organization.Sort = input.Sort;
         organization.Enabled = input.Enabled;
-        return ObjectMapper.Map<Organization, OrganizationDto>(organization); ;
+        return ObjectMapper.Map<Organization, OrganizationDto>(organization);
     }
     /// <summary>
     /// 批量删除机构
@@ -169,15 +168,15 @@ public class OrganizationAppService : CrudAppService<Organization, OrganizationD
         query = query
             .WhereIf(!string.IsNullOrWhiteSpace(input.FullName), _ => _.FullName.Contains(input.FullName))
             // 增加所属机构的筛选
-            .WhereIf(input.CategoryId.HasValue, x => (int?)x.CategoryId == input.CategoryId);
+            .WhereIf(input.CategoryId.HasValue, x => x.CategoryId == input.CategoryId);
         query = FilterByInputFilter(query, input.Filter);
         var currentUser = await UserManager.FindByEmailAsync(CurrentUser.Email).ConfigureAwait(false);
         var userOrgs = await _userOrgRepository.GetListAsync(x => x.UserId == currentUser.Id, includeDetails: false).ConfigureAwait(false);
         // 获取本机构的级联查询
-        var CascadeIds = (await _repository.GetListAsync(_ => userOrgs.Select(s => s.OrganizationId).Contains(_.Id), false).ConfigureAwait(false))
+        var cascadeIds = (await _repository.GetListAsync(_ => userOrgs.Select(s => s.OrganizationId).Contains(_.Id), false).ConfigureAwait(false))
             .Select(q => q.CascadeId).ToList();
         // 显示用户所在的机构及下级机构
-        query = query.Where(_ => CascadeIds.Any(cascadeId => !string.IsNullOrEmpty(_.CascadeId) && _.CascadeId.Contains(cascadeId)));
+        query = query.Where(_ => cascadeIds.Any(cascadeId => !string.IsNullOrEmpty(_.CascadeId) && _.CascadeId.Contains(cascadeId)));
         if (input.Pid != null)
         {
             var org = await _repository.GetAsync(input.Pid.Value).ConfigureAwait(false);
@@ -196,8 +195,7 @@ public class OrganizationAppService : CrudAppService<Organization, OrganizationD
         query = query.Where(x => numberList.Contains(x.Name));
         var items = query.ToList();
         var itemDtos = ObjectMapper.Map<List<Organization>, List<OrganizationDto>>(items);
-        var tableDtos = ObjectMapper.Map<List<OrganizationDto>, List<OrganizationTableDto>>(itemDtos);
-        return tableDtos;
+        return ObjectMapper.Map<List<OrganizationDto>, List<OrganizationTableDto>>(itemDtos);
     }
     /// <summary>
     /// 获取列表下拉表列表
@@ -209,10 +207,10 @@ public class OrganizationAppService : CrudAppService<Organization, OrganizationD
     {
         var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
         var userOrgs = await _userOrgRepository.GetListAsync(x => x.UserId == CurrentUser.Id, includeDetails: false).ConfigureAwait(false);
-        var CascadeIds = (await _repository.GetListAsync(_ => userOrgs.Select(s => s.OrganizationId).Contains(_.Id), false).ConfigureAwait(false))
+        var cascadeIds = (await _repository.GetListAsync(_ => userOrgs.Select(s => s.OrganizationId).Contains(_.Id), false).ConfigureAwait(false))
             .Select(q => q.CascadeId).ToList();
         // 显示用户所在的机构及下级机构
-        query = query.Where(_ => CascadeIds.Any(cscade => !string.IsNullOrEmpty(_.CascadeId) && _.CascadeId.Contains(cscade)));
+        query = query.Where(_ => cascadeIds.Any(cascadeId => !string.IsNullOrEmpty(_.CascadeId) && _.CascadeId.Contains(cascadeId)));
         
         var items = new List<Organization>();
         // 增加机构TREESELCT的筛选功能
@@ -363,7 +361,6 @@ public class OrganizationAppService : CrudAppService<Organization, OrganizationD
     {
         var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
         var items = query.Where(x => x.CascadeId == null).ToList();
-        var result = items.Select(x => x.Name);
-        return result;
+        return items.Select(x => x.Name);
     }
 }

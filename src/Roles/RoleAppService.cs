@@ -16,7 +16,7 @@ public class RoleAppService : IdentityRoleAppService, IRoleAppService
         IIdentityRoleRepository roleRepository)
         : base(roleManager, roleRepository)
     {
-        _distributedEventBus = distributedEventBus; ;
+        _distributedEventBus = distributedEventBus;
     }
 
     public virtual async Task OldRoleHandlerAsync()

@@ -59,11 +59,11 @@ public class AddProjectHandler : IDistributedEventHandler<AddProjectUserOrgEto>,
 
             // The parent must already have a row with an OrganizationID, otherwise nothing is
             // inserted.
-            var ups = await _userAndOrgRepository.GetListAsync(x => x.OrganizationNameShort == item.UpperOrganizationNameShort).ConfigureAwait(false);
-            var up = ups.FirstOrDefault();
-            if (item.UpperOrganizationID == null && up != null)
+            var uppers = await _userAndOrgRepository.GetListAsync(x => x.OrganizationNameShort == item.UpperOrganizationNameShort).ConfigureAwait(false);
+            var upper = uppers.FirstOrDefault();
+            if (item.UpperOrganizationID == null && upper != null)
             {
-                item.UpperOrganizationID = up.OrganizationID;
+                item.UpperOrganizationID = upper.OrganizationID;
             }
             if (item.UpperOrganizationID != null)
                 await _userAndOrgRepository.InsertAsync(item).ConfigureAwait(false);

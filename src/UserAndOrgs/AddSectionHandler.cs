@@ -46,11 +46,11 @@ public class AddSectionHandler : IDistributedEventHandler<AddSectionUserOrgEto>,
             };
 
             var item = _objectMapper.Map<CreateUpdateUserAndOrgDto, UserAndOrg>(dto);
-            var ups = await _userAndOrgRepository.GetListAsync(x => x.OrganizationNameShort == item.UpperOrganizationNameShort).ConfigureAwait(false);
-            var up = ups.FirstOrDefault();
-            if (item.UpperOrganizationID == null && up != null)
+            var uppers = await _userAndOrgRepository.GetListAsync(x => x.OrganizationNameShort == item.UpperOrganizationNameShort).ConfigureAwait(false);
+            var upper = uppers.FirstOrDefault();
+            if (item.UpperOrganizationID == null && upper != null)
             {
-                item.UpperOrganizationID = up.OrganizationID;
+                item.UpperOrganizationID = upper.OrganizationID;
             }
             // Until the project's organization has been generated, its row has no OrganizationID
             // and the section row is not inserted.

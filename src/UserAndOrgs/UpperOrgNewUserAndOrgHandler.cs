@@ -33,19 +33,18 @@ public class UpperOrgNewUserAndOrgHandler : IDistributedEventHandler<EntityCreat
     [UnitOfWork]
     public async Task HandleEventAsync(EntityCreatedEto<UserAndOrgEto> eventData)
     {
-        var q = await _userAndOrgRepository.GetAsync(eventData.Entity.Id).ConfigureAwait(false);
-        var item = q;
+        var item = await _userAndOrgRepository.GetAsync(eventData.Entity.Id).ConfigureAwait(false);
         // Rows without a parent short name have no parent to resolve and are left unchanged.
         if (item != null && !string.IsNullOrEmpty(item.UpperOrganizationNameShort))
         {
             if (item.UpperOrganizationID == null)
             {
-                var ups = await _userAndOrgRepository.GetListAsync(x => x.OrganizationNameShort == item.UpperOrganizationNameShort).ConfigureAwait(false);
-                var up = ups.FirstOrDefault();
+                var uppers = await _userAndOrgRepository.GetListAsync(x => x.OrganizationNameShort == item.UpperOrganizationNameShort).ConfigureAwait(false);
+                var upper = uppers.FirstOrDefault();
                 // If several rows share the short name, the first one returned wins. Its
                 // OrganizationID may still be null if that parent's organization has not been
                 // generated.
-                if (up != null) item.UpperOrganizationID = up.OrganizationID;
+                if (upper != null) item.UpperOrganizationID = upper.OrganizationID;
             }
             // The row is written only when a parent ID is known.
             if (item.UpperOrganizationID != null)
