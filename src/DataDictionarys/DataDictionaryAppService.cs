@@ -113,8 +113,6 @@ public class DataDictionaryAppService : CrudAppService<
                 items.Add(item);
         }
 
-        var repos = (await _repository.GetQueryableAsync().ConfigureAwait(false)).ToList();
-
         bool flagDebugImport = true;
         if (flagDebugImport && items.Count > 0)
         {

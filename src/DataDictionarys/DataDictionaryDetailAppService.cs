@@ -58,8 +58,7 @@ public class DataDictionaryDetailAppService : CrudAppService<
         var select = await _repository.FirstOrDefaultAsync(x => x.Pid == input.Pid && x.Label == input.Label);
         if (select != null) throw new BusinessException("名称：" + input.Label + "字典已存在");
 
-        var result = await base.CreateAsync(input);
-        return result;
+        return await base.CreateAsync(input);
     }
 
     public async Task<PagedResultDto<DataDictionaryDetailDto>> GetAllByName(string name, string? moduleName = null)
@@ -81,12 +80,12 @@ public class DataDictionaryDetailAppService : CrudAppService<
         var dictList = await _dataDictionaryRepository.GetListAsync(x => x.ModuleName == moduleName);
         // All entries are loaded once and matched in memory. The result is grouped in the order
         // the dictionaries come back, and sorted by Sort only within each dictionary.
-        var repList = await _repository.GetListAsync();
+        var allDetails = await _repository.GetListAsync();
 
         var detailList = new List<DataDictionaryDetail>();
         foreach (var item in dictList)
         {
-            var details = repList.Where(x => x.Pid == item.Id).OrderBy(x => x.Sort);
+            var details = allDetails.Where(x => x.Pid == item.Id).OrderBy(x => x.Sort);
             detailList.AddRange(details);
         }
 
@@ -95,13 +94,11 @@ public class DataDictionaryDetailAppService : CrudAppService<
     protected override async Task<IQueryable<DataDictionaryDetail>> CreateFilteredQueryAsync(DataDictionaryDetailGetListInput input)
     {
         // Label and Value filters match substrings, while Sort must match exactly.
-        var query = (await base.CreateFilteredQueryAsync(input))
+        return (await base.CreateFilteredQueryAsync(input))
         .WhereIf(input.Pid.HasValue, x => x.Pid == input.Pid)
         .WhereIf(!input.Label.IsNullOrWhiteSpace(), x => x.Label.Contains(input.Label))
         .WhereIf(!input.Value.IsNullOrWhiteSpace(), x => x.Value.Contains(input.Value))
-        .WhereIf(input.Sort != null, x => x.Sort == input.Sort)
-        ;
-        return query;
+        .WhereIf(input.Sort != null, x => x.Sort == input.Sort);
     }
 
 
@@ -111,16 +108,16 @@ public class DataDictionaryDetailAppService : CrudAppService<
         // to ask for it here.
         await CheckCreatePolicyAsync();
 
-        var stringList = SylavexClassLibrary.ImportDataFromUploadTxt(input, typeof(CreateUpdateDataDictionaryDetailDto).GetTypeInfo()).OfType<CreateUpdateDataDictionaryDetailDto>().ToList();
+        var importList = SylavexClassLibrary.ImportDataFromUploadTxt(input, typeof(CreateUpdateDataDictionaryDetailDto).GetTypeInfo()).OfType<CreateUpdateDataDictionaryDetailDto>().ToList();
         var dtos = new List<CreateUpdateDataDictionaryDetailDto>();
 
         //查找master
         var masterList = (await _dataDictionaryRepository.GetQueryableAsync()).ToList();
         // When this is false, nothing is inserted and an empty result is returned.
         bool flagDebugImport = true;   //控制入库
-        if (flagDebugImport && stringList.Count > 0)
+        if (flagDebugImport && importList.Count > 0)
         {
-            foreach (var item in stringList)
+            foreach (var item in importList)
             {
                 // A row whose ModuleName and Name match no dictionary is dropped without error.
                 var master = masterList.Where(x => x.ModuleName == item.ModuleName&&x.Name==item.Name).FirstOrDefault();
