@@ -255,13 +255,13 @@ namespace Sylavex.CommonService.Keycloaks
                     Protocol = "openid-connect",
                     Enabled = true,
                     BaseUrl = webRootUrl,
-                    RedirectUris = new List<string>() { (webRootUrl.TrimEnd('/') ?? "") },
+                    RedirectUris = new List<string>() { webRootUrl.TrimEnd('/') },
                     FrontChannelLogout = true,
                     PublicClient = true
                 };
                 webClient.Attributes = new Dictionary<string, object>
                 {
-                    { "post.logout.redirect.uris", (webRootUrl.TrimEnd('/') + ""  ?? "") }
+                    { "post.logout.redirect.uris", webRootUrl.TrimEnd('/') }
                 };
 
                 await _keycloakClient.CreateClientAsync(_keycloakOptions.RealmName, webClient).ConfigureAwait(false);
@@ -356,8 +356,7 @@ namespace Sylavex.CommonService.Keycloaks
                 cancellationToken: cancellationToken
             ).ConfigureAwait(false);
 
-            var users = result.ToList();  
-            return users;
+            return result.ToList();
         }
 
         [NonAction]
@@ -370,8 +369,7 @@ namespace Sylavex.CommonService.Keycloaks
             try
             {
                 var result = await _keycloakClient.GetUsersAsync(_keycloakOptions.RealmName, email: email, search: search, username: username, cancellationToken: cancellationToken).ConfigureAwait(false);
-                var users = result.ToList();
-                return users;
+                return result.ToList();
             }
             catch (Exception)
             {
@@ -382,8 +380,7 @@ namespace Sylavex.CommonService.Keycloaks
 
         public async Task<bool> CreateUserAsync(UsersKeycloak.User user, CancellationToken cancellationToken = default)
         {
-            var result = await _keycloakClient.CreateUserAsync(_keycloakOptions.RealmName, user, cancellationToken: cancellationToken).ConfigureAwait(false);
-            return result;
+            return await _keycloakClient.CreateUserAsync(_keycloakOptions.RealmName, user, cancellationToken: cancellationToken).ConfigureAwait(false);
         }
 
         [NonAction]
@@ -392,9 +389,7 @@ namespace Sylavex.CommonService.Keycloaks
         {
             try
             {
-                var result = await _keycloakClient.CreateUserAsync(_keycloakOptions.RealmName, user, cancellationToken: cancellationToken).ConfigureAwait(false);
-
-                return result;
+                return await _keycloakClient.CreateUserAsync(_keycloakOptions.RealmName, user, cancellationToken: cancellationToken).ConfigureAwait(false);
             }
             catch (Exception)
             {
@@ -407,29 +402,24 @@ namespace Sylavex.CommonService.Keycloaks
 
         public async Task<bool> UpdateUserAsync(string userId, UsersKeycloak.User user, CancellationToken cancellationToken = default)
         {
-            var result= await _keycloakClient.UpdateUserAsync(_keycloakOptions.RealmName, userId, user, cancellationToken).ConfigureAwait(false);
-            return result;
+            return await _keycloakClient.UpdateUserAsync(_keycloakOptions.RealmName, userId, user, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<bool> DeleteUserAsync(string userId, CancellationToken cancellationToken = default)
         {
-            var result = await _keycloakClient.DeleteUserAsync(_keycloakOptions.RealmName, userId, cancellationToken).ConfigureAwait(false);
-            return result;
+            return await _keycloakClient.DeleteUserAsync(_keycloakOptions.RealmName, userId, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<List<RolesKeycloak.Role>> GetRolesAsync(CancellationToken cancellationToken = default)
         {
-            var result = (await _keycloakClient.GetRolesAsync(_keycloakOptions.RealmName, cancellationToken: cancellationToken).ConfigureAwait(false)).ToList();
-            return result;
+            return (await _keycloakClient.GetRolesAsync(_keycloakOptions.RealmName, cancellationToken: cancellationToken).ConfigureAwait(false)).ToList();
         }
 
         [NonAction]
         [AllowAnonymous]
         public async Task<List<RolesKeycloak.Role>> GetKeycloakRolesAsync(CancellationToken cancellationToken = default)
         {
-            var result = (await _keycloakClient.GetRolesAsync(_keycloakOptions.RealmName, cancellationToken: cancellationToken).ConfigureAwait(false)).ToList();
-
-            return result;
+            return (await _keycloakClient.GetRolesAsync(_keycloakOptions.RealmName, cancellationToken: cancellationToken).ConfigureAwait(false)).ToList();
         }
 
         public Task<bool> AddRealmRolesToUserAsync(string userId, IEnumerable<RolesKeycloak.Role> roles, CancellationToken cancellationToken = default)
@@ -450,20 +440,17 @@ namespace Sylavex.CommonService.Keycloaks
         }
         public async Task<bool> CreateRoleAsync(string name, CancellationToken cancellationToken = default)
         {
-            var result = await _keycloakClient.CreateRoleAsync(_keycloakOptions.RealmName, new() { Name = name }, cancellationToken).ConfigureAwait(false);
-            return result;
+            return await _keycloakClient.CreateRoleAsync(_keycloakOptions.RealmName, new() { Name = name }, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<bool> DeleteRoleByIdAsync(string id, CancellationToken cancellationToken = default)
         {
-            var result = await _keycloakClient.DeleteRoleByIdAsync(_keycloakOptions.RealmName, id, cancellationToken).ConfigureAwait(false);
-            return result;
+            return await _keycloakClient.DeleteRoleByIdAsync(_keycloakOptions.RealmName, id, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<bool> UpdateRoleAsync(string id, Role role, CancellationToken cancellationToken = default)
         {
-            var result = await _keycloakClient.UpdateRoleByIdAsync(_keycloakOptions.RealmName, id, role, cancellationToken).ConfigureAwait(false);
-            return result;
+            return await _keycloakClient.UpdateRoleByIdAsync(_keycloakOptions.RealmName, id, role, cancellationToken).ConfigureAwait(false);
         }
     }
 }
