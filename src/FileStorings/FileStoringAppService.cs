@@ -71,11 +71,11 @@ public class FileStoringAppService :
     }
 
     /// <summary>
-    /// 映射变换7-1 【继承1】 ListAsync 基础方法，主要调整排序和筛选过滤 （ListAsync 包含了返回多少行 MaxResultCount 等字段和4个属性 TotalCount/ Page / PageSize / Items）
+    /// ListAsync 基础方法，主要调整排序和筛选过滤 （ListAsync 包含了返回多少行 MaxResultCount 等字段和4个属性 TotalCount/ Page / PageSize / Items）
     /// </summary>
     public override async Task<PagedResultDto<FileStoringDto>> GetListAsync(GetInputDto input)
     {
-        // 🔈 1、 普通的查询开始
+        // 普通的查询开始
         var query = await _repository.GetQueryableAsync();
 
         // a、查询进行组织的级联，数据隔离
@@ -99,17 +99,17 @@ public class FileStoringAppService :
         query = query.OrderBy(input.Sorting);
 
         // f、获取数量
-        var totalCount = query.Count();                                                                     //  📌 获取总数 TotalCount
+        var totalCount = query.Count();                                                                     //  获取总数 TotalCount
 
         // g、获取结果
-        List<FileStoring> items = query.Skip(input.SkipCount).Take(input.MaxResultCount).ToList();          //  6、 📌 跳数获取结果 Page 
+        List<FileStoring> items = query.Skip(input.SkipCount).Take(input.MaxResultCount).ToList();          //  跳数获取结果 Page
 
         // 赋值给DTO
-        List<FileStoringDto> itemDtos = ObjectMapper.Map<List<FileStoring>, List<FileStoringDto>>(items);    //  7. 📌 赋值给DTO
+        List<FileStoringDto> itemDtos = ObjectMapper.Map<List<FileStoring>, List<FileStoringDto>>(items);    //  赋值给DTO
 
 
 
-        // 🔈 2、添加  压缩图像 代码   如果输入MaxResultCount 小于等于10,压缩图像
+        // 添加  压缩图像 代码   如果输入MaxResultCount 小于等于10,压缩图像
         if (input.MaxResultCount <= 10)
         {
             foreach (var dto in itemDtos)
@@ -155,7 +155,7 @@ public class FileStoringAppService :
     }
 
     /// <summary>
-    /// 【映射变换8】 GetListAsync (ListAsync 显示数量) 精简版存入，用于前端下拉框的显示 （GetListAsync 仅返回 items 值，和 SelectDto 缓存优化）
+    /// GetListAsync (ListAsync 显示数量) 精简版存入，用于前端下拉框的显示 （GetListAsync 仅返回 items 值，和 SelectDto 缓存优化）
     /// </summary>
     public async Task<PagedResultDto<FileStoringSelectDto>> GetListSelectAsync(GetInputDto input)
     {
@@ -166,7 +166,7 @@ public class FileStoringAppService :
     }
 
     /// <summary>
-    /// 【映射变换9】 GetListAsync (ListAsync 显示数量)  表格TableDto  （GetListAsync 仅返回 items 值，和 SelectDto 缓存优化）
+    /// GetListAsync (ListAsync 显示数量)  表格TableDto  （GetListAsync 仅返回 items 值，和 SelectDto 缓存优化）
     /// </summary>
     public async Task<PagedResultDto<FileStoringTableDto>> GetListTableAsync(GetInputDto input)
     {
@@ -305,7 +305,7 @@ public class FileStoringAppService :
 
 
     /// <summary>
-    /// 【3.3】二进制处理基础方法  ActionResult dont need ok() or NoContent() or # and result < ActionResult > 
+    /// 二进制处理基础方法  ActionResult dont need ok() or NoContent() or # and result < ActionResult > 
     /// </summary>
     public async Task<ActionResult> GetDownByBlobNameAsync(Guid id)
     {

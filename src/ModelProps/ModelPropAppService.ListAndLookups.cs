@@ -27,13 +27,13 @@ public partial class ModelPropAppService :
     // 重写 GetListAsync，支持 SelectTypes 筛选
     public override async Task<PagedResultDto<ModelPropDto>> GetListAsync(GetInputDto input)
     {
-        // 1️⃣ 先获取 Query
+        // 先获取 Query
         var query = await _repository.GetQueryableAsync();
 
-        // 2️⃣ 应用 Filter（原有逻辑）
+        // 应用 Filter（原有逻辑）
         query = FilterByInputFilter(query, input.Filter);
 
-        // 3️⃣ 处理 SelectTypes（JSON，按模块名和模型名筛选）
+        // 处理 SelectTypes（JSON，按模块名和模型名筛选）
         if (!string.IsNullOrWhiteSpace(input.SelectTypes))
         {
             // Parsed with default System.Text.Json options, so property names must match the DTO's
@@ -50,10 +50,10 @@ public partial class ModelPropAppService :
                 query = query.Where(x => x.ModelName == selectTypesDto.ModelName);
         }
 
-        // 4️⃣ 总数
+        // 总数
         var totalCount = query.Count();
 
-        // 5️⃣ 分页查询并映射到 DTO
+        // 分页查询并映射到 DTO
         var entities = query
             .Skip(input.SkipCount)
             .Take(input.MaxResultCount)
