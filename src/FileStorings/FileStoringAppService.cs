@@ -116,7 +116,7 @@ public class FileStoringAppService :
             {
                 if (dto.FileType.Contains("image"))
                 {
-                    var oldContent = await (BlobContainer.GetAllBytesOrNullAsync(dto.Id.ToString("N")));
+                    var oldContent = await BlobContainer.GetAllBytesOrNullAsync(dto.Id.ToString("N"));
 
                     //使用 ImageSharp 进行图像的压缩处理
                     dto.BlobContent = CompressImage(oldContent, 30);
@@ -248,7 +248,7 @@ public class FileStoringAppService :
         {
             if (dto.FileType.Contains("image"))
             {
-                var oldContent = await (BlobContainer.GetAllBytesOrNullAsync(dto.Id.ToString("N")));
+                var oldContent = await BlobContainer.GetAllBytesOrNullAsync(dto.Id.ToString("N"));
                 dto.BlobContent = CompressImage(oldContent, 80);
             }
         }
